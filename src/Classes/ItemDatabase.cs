@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+using SQLite;
+using System.Linq.Expressions;
+
+namespace MobileKasseReports.Classes
+{
+    /// <summary>
+    /// Wraps a single SQLite file holding ConnectionItem and AlgSettings rows.
+    /// </summary>
+    public class ItemDatabase
+    {
+        public SQLiteAsyncConnection database;
+        string _dbPath = "";
+
+ 
+
+        public ItemDatabase(string dbPath)
+        {
+            _dbPath = dbPath;
+            // Creating the tables blocks with Wait, so constructing this on the UI thread stalls
+            // until SQLite finishes. Errors during table creation are caught and discarded.
+            database = new SQLiteAsyncConnection(dbPath);
+            try
+            {
+                database.CreateTableAsync<ConnectionItem>().Wait();
+                database.CreateTableAsync<AlgSettings>().Wait();
+            }
+            catch (Exception Fehl)
+            {
+                string s = Fehl.Message;
+
+                
+            }
+
+        }
+        
+        /// <summary>
+        /// Being async void, callers cannot await it or see exceptions from it. It recreates only
+        /// the ConnectionItem table; AlgSettings is recreated on the next construction or init.
+        /// </summary>
+        public async void DeleteDatabase()
+        {
+            await database.CloseAsync();
+            File.Delete(_dbPath);
+            database.CreateTableAsync<ConnectionItem>().Wait();
+        }
+        
+        /// <summary>
+        /// Returns true if the file already existed and false if it was newly created.
+        /// </summary>
+        public async Task<bool> InitDatabase()
+        {
+            if (File.Exists(_dbPath))
+            {
+                // A ConnectionItem table without a Code column counts as outdated.
+                // CreateTableAsync then adds the missing columns and keeps the existing rows.
+                var platte = await database.GetTableInfoAsync("ConnectionItem");
+                bool notok = true;
+                foreach (var befehl in platte)
+                {
+                    if (befehl.Name == "Code")
+                    {
+                        notok = false;
+                    }
+                }
+                if (notok)
+                {
+                    await database.CreateTableAsync<ConnectionItem>();
+                    database.CreateTableAsync<AlgSettings>().Wait();
+                    notok = false;
+                }
+
+                return true;
+            }
+            else
+            {
+                database.CreateTableAsync<ConnectionItem>().Wait();
+                return false;
+            }
+        }
+
+        public Task<List<ConnectionItem>> GetSettingsItemsAsync()
+        {
+            return database.Table<ConnectionItem>().ToListAsync();
+        }
+        /// <summary>
+        /// UpdateAsync matches rows by primary key, so the item must come from the database. It
+        /// returns the number of rows changed; 0 means no matching row.
+        /// </summary>
+        public Task<int> UpdateSettingsItemAsync(ConnectionItem item)
+        {
+              return  database.UpdateAsync(item);
+
+        }
+
+        /// <summary>
+        /// Returns null when no row has this ID.
+        /// </summary>
+        public async Task<ConnectionItem> GetItemAsync(int id)
+        {
+            ConnectionItem itm = await database.Table<ConnectionItem>().Where(i => i.ID == id).FirstOrDefaultAsync();
+            return itm;
+        }
+        /// <summary>
+        /// Inserting an item that was already saved adds a duplicate row or throws, depending on
+        /// its key mapping.
+        /// </summary>
+        public Task<int> SaveSettingsItemAsync(ConnectionItem item)
+        {
+                return database.InsertAsync(item);
+        }
+
+        public Task<int> DeleteAllSettingsItemsAsync()
+        {
+            return database.DeleteAllAsync<ConnectionItem>();
+        }
+        
+        public Task<int> DeleteSettingItemsAsync(ConnectionItem item)
+        {
+            return database.DeleteAsync(item);
+        }
+
+
+        public Task<List<AlgSettings>> GetAlgSettingsItemsAsync()
+        {
+            return database.Table<AlgSettings>().ToListAsync();
+        }
+
+        public Task<int> UpdateAlgSettingsItemAsync(AlgSettings item)
+        {
+            return database.UpdateAsync(item);
+
+        }
+
+        public async Task<AlgSettings> GetAlgSettingsItemAsync(int id)
+        {
+            AlgSettings itm = await database.Table<AlgSettings>().Where(i => i.ID == id).FirstOrDefaultAsync();
+            return itm;
+        }
+
+        public Task<int> SaveAlgSettingsItemAsync(AlgSettings item)
+        {
+            return database.InsertAsync(item);
+        }
+
+        public Task<int> DeleteAllAlgSettingsItemsAsync()
+        {
+            return database.DeleteAllAsync<AlgSettings>();
+        }
+
+        public Task<int> DeleteSAlgettingItemsAsync(AlgSettings item)
+        {
+            return database.DeleteAsync(item);
+        }
+
+
+    }
+}
