@@ -16,21 +16,6 @@ namespace MobileKasseReports.Classes
         {
         }
 
-        public TransactionService(string endpointConfigurationName) :
-                base(endpointConfigurationName)
-        {
-        }
-
-        public TransactionService(string endpointConfigurationName, string remoteAddress) :
-                base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
-        public TransactionService(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) :
-                base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
         public TransactionService(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) :
                 base(binding, remoteAddress)
         {
@@ -99,7 +84,7 @@ namespace MobileKasseReports.Classes
                 _args[2] = text;
                 _args[3] = text2;
                 _args[4] = list;
-                return ((byte[])(base.Invoke("GetData", _args)));
+                return ((byte[])(base.EndInvoke("GetData", _args, base.BeginInvoke("GetData", _args, null, null))));
             }
             
          
@@ -108,7 +93,7 @@ namespace MobileKasseReports.Classes
             {
                 object[] _args = new object[1];
                 _args[0] = id;
-                return ((byte[])(base.Invoke("GetBytes", _args)));
+                return ((byte[])(base.EndInvoke("GetBytes", _args, base.BeginInvoke("GetBytes", _args, null, null))));
             }
 
           
@@ -116,7 +101,7 @@ namespace MobileKasseReports.Classes
             {
                 object[] _args = new object[1];
                 _args[0] = id;
-                return ((byte[])(base.Invoke("GetBytesFromUpdate", _args)));
+                return ((byte[])(base.EndInvoke("GetBytesFromUpdate", _args, base.BeginInvoke("GetBytesFromUpdate", _args, null, null))));
             }
 
         
@@ -126,7 +111,7 @@ namespace MobileKasseReports.Classes
                 object[] _args = new object[2];
                 _args[0] = id;
                 _args[1] = filename;
-                return ((byte[])(base.Invoke("GetFileDataStream", _args)));
+                return ((byte[])(base.EndInvoke("GetFileDataStream", _args, base.BeginInvoke("GetFileDataStream", _args, null, null))));
             }
 
             public byte[] GetFileDataStreamMfserver(string id, string filename)
@@ -134,7 +119,7 @@ namespace MobileKasseReports.Classes
                 object[] _args = new object[2];
                 _args[0] = id;
                 _args[1] = filename;
-                return ((byte[])(base.Invoke("GetFileDataStreamMfserver", _args)));
+                return ((byte[])(base.EndInvoke("GetFileDataStreamMfserver", _args, base.BeginInvoke("GetFileDataStreamMfserver", _args, null, null))));
             }
 
             public byte[] GetOnlyFileDataStream(string id, string filename)
@@ -142,14 +127,14 @@ namespace MobileKasseReports.Classes
                 object[] _args = new object[2];
                 _args[0] = id;
                 _args[1] = filename;
-                return ((byte[])(base.Invoke("GetOnlyFileDataStream", _args)));
+                return ((byte[])(base.EndInvoke("GetOnlyFileDataStream", _args, base.BeginInvoke("GetOnlyFileDataStream", _args, null, null))));
             }
 
             public byte[] CheckCloudServerConnection(string id)
             {
                 object[] _args = new object[1];
                 _args[0] = id;
-                return ((byte[])(base.Invoke("CheckCloudServerConnection", _args)));
+                return ((byte[])(base.EndInvoke("CheckCloudServerConnection", _args, base.BeginInvoke("CheckCloudServerConnection", _args, null, null))));
             }
             
         }

@@ -96,7 +96,7 @@ namespace MobileKasseReports.Classes
                 bind.SendTimeout = new TimeSpan(0, 0, 10);
                 var binding = bind;
                 binding.Security.Mode = BasicHttpSecurityMode.None;
-                scf = new ChannelFactory<IService>(binding, "http://" + serverip + ":" + port.ToString());
+                scf = new ChannelFactory<IService>(binding, new EndpointAddress("http://" + serverip + ":" + port.ToString()));
 
                 scf.Opening += scf_Opening;
                 scf.Opened += scf_Opened;

@@ -8,8 +8,10 @@ namespace MobileKasseReports.Classes
     public class cDatenChannelCloud
     {
 
-        public static string _serverIP = "";
-        public static int _port = 20013;
+        // Adresse des CloudServers, auch für den Eneter-Kanal; der Start setzt sie aus
+        // MOBILEREPORTS_CLOUD (host:port).
+        public static string _serverIP = "203.0.113.10";
+        public static int _port = 20021;
 
         public static string Anfrage = "";
 
@@ -88,7 +90,7 @@ namespace MobileKasseReports.Classes
                 binding.Security.Mode = BasicHttpSecurityMode.None;
                 if (Device.RuntimePlatform == Device.Android)
                 {
-                    scf = new ChannelFactory<IDataMobile>(binding, "http://203.0.113.10:20021/IDataMobile");
+                    scf = new ChannelFactory<IDataMobile>(binding, new EndpointAddress("http://" + serverip + ":" + port + "/IDataMobile"));
                     scf.Opening += scf_Opening;
                     scf.Opened += scf_Opened;
                     scf.Faulted += scf_Faulted;
@@ -98,7 +100,7 @@ namespace MobileKasseReports.Classes
                 }
                 if (Device.RuntimePlatform == Device.iOS)
                 {
-                    EndpointAddress ep = new EndpointAddress("http://203.0.113.10:20021/IDataMobile");
+                    EndpointAddress ep = new EndpointAddress("http://" + serverip + ":" + port + "/IDataMobile");
                     IServiceClientIos = new TransactionService(binding, ep);
 
                 }

@@ -104,7 +104,7 @@ namespace MobileKasseReports.Classes
             TcpMessagingSystemFactory aMessagingFactory = new TcpMessagingSystemFactory();
 
 
-            IDuplexOutputChannel anOutputChannel = aMessagingFactory.CreateDuplexOutputChannel("tcp://203.0.113.10:20021/");
+            IDuplexOutputChannel anOutputChannel = aMessagingFactory.CreateDuplexOutputChannel("tcp://" + cDatenChannelCloud._serverIP + ":" + cDatenChannelCloud._port + "/");
            
 
             try

@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using Android.Graphics;
-using MobileKasseReports.Forms;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,3 @@
-using MobileKasseReports.DTO;
-using MobileKasseReports.Views;
 using SQLite;
 using System;
 using System.Collections.Generic;

@@ -5,6 +5,7 @@ using Android.Views;
 using Android.Webkit;
 using Android.Widget;
 using MobileKasseReports.Classes;
+using MobileKasseReports;
 using MobileKasseReports.Droid;
 using System;
 using System.ComponentModel;

@@ -11,6 +11,14 @@ namespace MobileKasseReports.Droid
     {
         protected override void OnCreate(Bundle bundle)
         {
+            // Adresse des CloudServers aus MOBILEREPORTS_CLOUD (host:port), sonst die Vorgabe
+            string cloud = System.Environment.GetEnvironmentVariable("MOBILEREPORTS_CLOUD");
+            if (!string.IsNullOrEmpty(cloud))
+            {
+                cDatenChannelCloud._serverIP = cloud.Split(':')[0];
+                cDatenChannelCloud._port = int.Parse(cloud.Split(':')[1]);
+            }
+
             TabLayoutResource = Resource.Layout.Tabbar;
             ToolbarResource = Resource.Layout.Toolbar;
 

@@ -1,0 +1,12 @@
+namespace MobileKasseReports.Classes
+{
+    /// <summary>
+    /// Zustand der Eneter-Verbindung zum CloudServer.
+    /// </summary>
+    public enum EneterConnectionState
+    {
+        NotConnected,
+        Connected,
+        ConnectionRefused
+    }
+}
