@@ -40,14 +40,16 @@ namespace MobileKasseReports.Classes
         }
         
         /// <summary>
-        /// Being async void, callers cannot await it or see exceptions from it. It recreates only
-        /// the ConnectionItem table; AlgSettings is recreated on the next construction or init.
+        /// Callers cannot await it or see exceptions from it, so it waits for the close itself: a
+        /// query that the caller starts next would otherwise reopen the file before it is
+        /// deleted. It recreates both tables of the deleted file, ConnectionItem and AlgSettings.
         /// </summary>
         public async void DeleteDatabase()
         {
-            await database.CloseAsync();
+            database.CloseAsync().Wait();
             File.Delete(_dbPath);
             database.CreateTableAsync<ConnectionItem>().Wait();
+            database.CreateTableAsync<AlgSettings>().Wait();
         }
         
         /// <summary>

@@ -222,8 +222,9 @@ namespace AndroidGeraet
         internal static void InitialisierePlattform()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            // The app's personal folder (its database) lies in the device's folder.
+            // The app's personal folders (its database in Documents) lie in the device's folder.
             Environment.SetEnvironmentVariable("HOME", Ordner("files"));
+            Ordner("files/Documents");
             Device.PlatformServices = new PlattformDienste();
             Device.SetIdiom(TargetIdiom.Phone);
             if (_plattformBereit)
@@ -497,7 +498,7 @@ namespace AndroidGeraet
                 Dictionary<Element, string> namen = Namen(seite);
                 foreach (VisualElement v in Sichtbare(seite))
                 {
-                    string zeile = Zeile(v, namen.TryGetValue(v, out string n) ? n + " " : "");
+                    string zeile = Zeile(v, namen.TryGetValue(v, out string n) ? " " + n : "");
                     if (zeile != null)
                         sb.AppendLine("| " + zeile + (v.IsEnabled ? "" : " (gesperrt)"));
                 }
@@ -522,30 +523,30 @@ namespace AndroidGeraet
             switch (v)
             {
                 case Label l:
-                    return "Label " + name + ": " + l.Text + (l.TextColor.IsDefault ? "" : "  (Farbe " + l.TextColor.ToHex() + ")");
+                    return "Label" + name + ": " + l.Text + (l.TextColor.IsDefault ? "" : "  (Farbe " + l.TextColor.ToHex() + ")");
                 case Entry e:
                     string text = e.IsPassword ? new string('*', (e.Text ?? "").Length) : e.Text;
-                    return "Eingabe " + name + "(" + e.Placeholder + "): \"" + text + "\"";
+                    return "Eingabe" + name + " (" + e.Placeholder + "): \"" + text + "\"";
                 case Picker p:
-                    return "Auswahl " + name + "(" + p.Title + "): " + string.Join(" | ", p.Items.Select((x, i) => i == p.SelectedIndex ? ">" + x + "<" : x));
+                    return "Auswahl" + name + " (" + p.Title + "): " + string.Join(" | ", p.Items.Select((x, i) => i == p.SelectedIndex ? ">" + x + "<" : x));
                 case Switch s:
-                    return "Schalter " + name + ": " + (s.IsToggled ? "an" : "aus");
+                    return "Schalter" + name + ": " + (s.IsToggled ? "an" : "aus");
                 case DatePicker d:
-                    return "Datum " + name + ": " + d.Date.ToString("dd.MM.yyyy");
+                    return "Datum" + name + ": " + d.Date.ToString("dd.MM.yyyy");
                 case Button b:
                     string ecken = r?.NativeView?.Background is global::Android.Graphics.Drawables.GradientDrawable g ? "  (Ecken " + g.CornerRadius + " px)" : "";
-                    return "Knopf " + name + "[" + b.ClassId + "]: " + b.Text + ecken;
+                    return "Knopf" + name + " [" + b.ClassId + "]: " + b.Text + ecken;
                 case Image i:
-                    return "Bild " + name + ": " + i.Source;
+                    return "Bild" + name + ": " + i.Source;
                 case WebView w:
                     var web = r?.NativeView as global::Android.Webkit.WebView;
                     string inhalt = web?.Html != null ? Regex.Replace(Regex.Replace(web.Html, "<[^>]+>", " "), @"\s+", " ").Trim() : web?.Url;
-                    return "Web " + name + ": " + inhalt + (web != null ? "  (Zoom " + web.Settings.TextZoom + "%, JavaScript " + (web.Settings.JavaScriptEnabled ? "an" : "aus") + ")" : "");
+                    return "Web" + name + ": " + inhalt + (web != null ? "  (Zoom " + web.Settings.TextZoom + "%, JavaScript " + (web.Settings.JavaScriptEnabled ? "an" : "aus") + ")" : "");
                 case Layout _:
                     return null;
                 default:
                     string s2 = v.ToString();
-                    return v.GetType().Name + " " + name + (s2 == v.GetType().FullName ? "" : ": " + s2);
+                    return v.GetType().Name + name + (s2 == v.GetType().FullName ? "" : ": " + s2);
             }
         }
     }
