@@ -396,6 +396,7 @@ namespace MobileKasseReports
 								if (resto == "RESTART-OK")
 								{
 									await ShowMessagebox("Das Interface wurde neu gestartet");
+									_kasseRestarted = true;
 									await InitConnnection();
 								}
 							}
@@ -471,11 +472,9 @@ namespace MobileKasseReports
 								else
                             		if (_selectedAuswertungItem.Knz == "TA")
 								{
-									// The daily closing only accepts a day before today. Because
-									// DateTime.Now carries the current time, today's date at
-									// midnight still counts as earlier, so today itself is let
-									// through.
-									if (datVon.Date >= DateTime.Now)
+									// The daily closing only accepts a day before today, so today
+									// itself is refused.
+									if (datVon.Date >= DateTime.Today)
 									{
 										await ShowMessagebox("Das Datum muss kleiner als das Tagesdatum sein!");
 										stackConnection.IsEnabled = true;

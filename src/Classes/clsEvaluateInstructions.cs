@@ -162,7 +162,7 @@ namespace MobileKasseReports.Classes
                     ConfirmConfig cc8 = new ConfirmConfig();
                     cc8.Message = text;
                     cc8.OkText = "Wiederholen";
-                    cc8.Title = "Warnung";
+                    cc8.Title = "Frage";
                     cc8.CancelText = "Abbrechen";
                     if (await UserDialogs.Instance.ConfirmAsync(cc8))
                         return "R";
@@ -299,8 +299,8 @@ namespace MobileKasseReports.Classes
                         break;
                     // When there are more than two lines, every line after the command word is
                     // joined with a space after each one, so a trailing space remains. With
-                    // exactly two lines, retval[1] is used as it is. The dialog is shown with the
-                    // MBOX_O_C style.
+                    // exactly two lines, retval[1] is used as it is. The dialog is shown with its
+                    // own MBOX_O_I_X style.
                     case "MBOX-O-I-X":
                             string Retval23;
                             if (retval.Length > 2)
@@ -316,11 +316,11 @@ namespace MobileKasseReports.Classes
                                     }
                                     sb1.Append(s + " ");
                                 }
-                                Retval23 = await EvaluateMessagebox(MessageboxArt.MBOX_O_C, sb1.ToString(), Navigation);
+                                Retval23 = await EvaluateMessagebox(MessageboxArt.MBOX_O_I_X, sb1.ToString(), Navigation);
                             }
                             else
                             {
-                                Retval23 = await EvaluateMessagebox(MessageboxArt.MBOX_O_C, retval[1], Navigation);
+                                Retval23 = await EvaluateMessagebox(MessageboxArt.MBOX_O_I_X, retval[1], Navigation);
                             }
                             var retval25 = await SendInstAndEvaluate(Retval23, "", Navigation, EvalMode.SendAndGet);
                             break;

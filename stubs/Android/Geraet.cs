@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -222,6 +223,8 @@ namespace AndroidGeraet
         internal static void InitialisierePlattform()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            // A German phone.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
             // The app's personal folders (its database in Documents) lie in the device's folder.
             Environment.SetEnvironmentVariable("HOME", Ordner("files"));
             Ordner("files/Documents");
