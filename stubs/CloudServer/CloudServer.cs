@@ -90,8 +90,9 @@ namespace CloudServer
             Protokoll.Enqueue((r.anfrage + " " + r.text + " " + r.text2).Trim());
             if (r.anfrage == "CHECK")
                 return new byte[] { (byte)(Ids.Contains(r.ID) ? 1 : 2) };
+            // No till answers for an unknown ID.
             if (r.ID == null || !Ids.Contains(r.ID))
-                return new byte[] { 3 };
+                return r.anfrage == "GETMFSERVERFILE" ? new byte[] { 0 } : Rahmen("TIMEOUT");
             cSitzung s = _sitzungen.GetOrAdd(r.ID, _ => new cSitzung());
             lock (s)
             {

@@ -51,7 +51,7 @@ namespace MobileKasseReports.Tests
             return Geraet.Starte(typeof(MainActivity));
         }
 
-        public static ConnectionItem Kasse(string prefix = "kasse") =>
+        public static ConnectionItem Kasse(string prefix = "KASSE") =>
             new ConnectionItem { Bezeichnung = "Kasse 1", ConnectionPrefix = prefix, Workstation = "3" };
 
         /// <summary>Starts with one connection, picks it and logs in with the code.</summary>
@@ -63,7 +63,7 @@ namespace MobileKasseReports.Tests
             return Befehl("tap CODE");
         }
 
-        public static string Befehl(string zeile) => Geraet.Befehl(zeile);
+        public static string Befehl(string zeile) { string b = Geraet.Befehl(zeile); System.IO.File.AppendAllText("/tmp/mkr-screens.log", "> " + zeile + "\n" + b + "\n"); return b; }
 
         /// <summary>The requests the server got since the last call.</summary>
         public static List<string> Protokoll()
