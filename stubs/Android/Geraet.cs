@@ -45,11 +45,15 @@ namespace AndroidGeraet
         }
     }
 
-    /// <summary>The UI thread's work queue; "quiet" once nothing has run for a while.</summary>
+    /// <summary>
+    /// The UI thread's work queue; "quiet" once nothing has run for a while and no async void
+    /// handler is still under way, unless it waits for an alert's answer.
+    /// </summary>
     sealed class UiKontext : SynchronizationContext
     {
         readonly BlockingCollection<(SendOrPostCallback, object)> _schlange = new BlockingCollection<(SendOrPostCallback, object)>();
         volatile bool _arbeitet;
+        int _operationen;
         long _letzteArbeit = DateTime.UtcNow.Ticks;
 
         public Thread Thread { get; }
@@ -82,8 +86,13 @@ namespace AndroidGeraet
                 throw fehler;
         }
 
-        public bool Ruhig(TimeSpan ruhe) =>
-            _schlange.Count == 0 && !_arbeitet && DateTime.UtcNow.Ticks - Interlocked.Read(ref _letzteArbeit) > ruhe.Ticks;
+        public override void OperationStarted() => Interlocked.Increment(ref _operationen);
+
+        public override void OperationCompleted() => Interlocked.Decrement(ref _operationen);
+
+        public bool Ruhig(TimeSpan ruhe, bool alertOffen) =>
+            _schlange.Count == 0 && !_arbeitet && (Volatile.Read(ref _operationen) == 0 || alertOffen)
+            && DateTime.UtcNow.Ticks - Interlocked.Read(ref _letzteArbeit) > ruhe.Ticks;
 
         void Lauf()
         {
@@ -183,7 +192,7 @@ namespace AndroidGeraet
         static bool _plattformBereit;
 
         /// <summary>How long the UI must stay quiet before the screen is shown.</summary>
-        public static TimeSpan Ruhezeit = TimeSpan.FromMilliseconds(1200);
+        public static TimeSpan Ruhezeit = TimeSpan.FromMilliseconds(500);
 
         public static cManifest Manifest => _manifest ??= cManifest.Lade(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
 
@@ -202,6 +211,15 @@ namespace AndroidGeraet
             string pfad = Path.Combine(basis, name);
             Directory.CreateDirectory(pfad);
             return pfad;
+        }
+
+        static bool AlertOffen
+        {
+            get
+            {
+                lock (_sperre)
+                    return _alerts.Count > 0;
+            }
         }
 
         public static void Melde(string text)
@@ -310,7 +328,7 @@ namespace AndroidGeraet
         static string WarteUndZeige()
         {
             DateTime ende = DateTime.UtcNow.AddMinutes(2);
-            while (!Ui.Ruhig(Ruhezeit) && DateTime.UtcNow < ende)
+            while (!Ui.Ruhig(Ruhezeit, AlertOffen) && DateTime.UtcNow < ende)
                 Thread.Sleep(50);
             string bild = null;
             Ui.Send(_ => bild = Bildschirm(), null);

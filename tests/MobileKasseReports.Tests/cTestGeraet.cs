@@ -28,23 +28,19 @@ namespace MobileKasseReports.Tests
             Environment.SetEnvironmentVariable("MOBILEREPORTS_GERAET", Path.Combine(Path.GetTempPath(), "mkr-test-" + Guid.NewGuid().ToString("N")));
             Server.Starte(0);
             Environment.SetEnvironmentVariable("MOBILEREPORTS_CLOUD", "127.0.0.1:" + Server.Port);
-            Geraet.Ruhezeit = TimeSpan.FromMilliseconds(700);
         }
 
         /// <summary>Starts the app through MainActivity with the given connections saved.</summary>
         public static string Starte(params ConnectionItem[] verbindungen)
         {
-            if (Forms.IsInitialized)
-            {
-                staticVariables.Database.DeleteAllSettingsItemsAsync().Wait();
-                staticVariables.Database.DeleteAllAlgSettingsItemsAsync().Wait();
-                staticVariables.AllgemeineSetttings = new AlgSettings();
-                cDatenEneterChannel.Instance.ResetEneterClient();
-            }
-            else
-            {
+            if (!Forms.IsInitialized)
                 Geraet.Starte(typeof(MainActivity));
-            }
+            // The app that ran before ends: its MainPage hears no more messages.
+            MessagingCenter.Unsubscribe<MainPage>(((NavigationPage)Application.Current.MainPage).RootPage, "CLEARPASSWORD");
+            staticVariables.Database.DeleteAllSettingsItemsAsync().Wait();
+            staticVariables.Database.DeleteAllAlgSettingsItemsAsync().Wait();
+            staticVariables.AllgemeineSetttings = new AlgSettings();
+            cDatenEneterChannel.Instance.ResetEneterClient();
             foreach (ConnectionItem v in verbindungen)
                 staticVariables.Database.SaveSettingsItemAsync(v).Wait();
             Protokoll();
@@ -63,7 +59,7 @@ namespace MobileKasseReports.Tests
             return Befehl("tap CODE");
         }
 
-        public static string Befehl(string zeile) { string b = Geraet.Befehl(zeile); System.IO.File.AppendAllText("/tmp/mkr-screens.log", "> " + zeile + "\n" + b + "\n"); return b; }
+        public static string Befehl(string zeile) => Geraet.Befehl(zeile);
 
         /// <summary>The requests the server got since the last call.</summary>
         public static List<string> Protokoll()
