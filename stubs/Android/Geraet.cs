@@ -107,7 +107,7 @@ namespace AndroidGeraet
                 }
                 catch (Exception e)
                 {
-                    Geraet.Melde("Fehler: " + e.GetType().Name + ": " + e.Message + (Environment.GetEnvironmentVariable("MOBILEREPORTS_STACK") != null ? e.StackTrace : ""));
+                    Geraet.Melde("Fehler: " + e.GetType().Name + ": " + e.Message);
                 }
                 finally
                 {

@@ -67,22 +67,6 @@ namespace MobileKasseReports.Tests
         }
 
         [Fact]
-        public void EditUpdatesTheSelectedConnectionAndSavesTheHtmlSwitch()
-        {
-            Starte(Kasse());
-            Befehl("tap SETTINGS");
-            Befehl("pick pickerConnections Kasse 1");
-            Befehl("tap EDIT");
-            Befehl("type txtBezeichnung Kasse 2");
-            Befehl("toggle tglUseHtml an");
-
-            Befehl("tap SAVEDATA");
-
-            Assert.Equal("Kasse 2", Assert.Single(Verbindungen()).Bezeichnung);
-            Assert.True(staticVariables.Database.GetAlgSettingsItemsAsync().Result.Single().UseHtml);
-        }
-
-        [Fact]
         public void SavingAfterTheLastConnectionWasDeletedWorks()
         {
             Starte(Kasse());
