@@ -273,11 +273,16 @@ namespace AndroidGeraet
         /// </summary>
         public static string Starte(Type activityTyp)
         {
+            List<AlertArguments> offen;
             lock (_sperre)
             {
+                offen = _alerts.ToList();
                 _alerts.Clear();
                 _meldungen.Clear();
             }
+            // Dialogs left open by the app that ran before close, so its handlers end.
+            foreach (AlertArguments alert in offen)
+                alert.SetResult(false);
             Ladetext = null;
             Ui.Send(_ =>
             {

@@ -67,6 +67,22 @@ namespace MobileKasseReports.Tests
         }
 
         [Fact]
+        public void EditUpdatesTheConnectionAndKeepsTheHtmlSwitch()
+        {
+            Starte(Kasse());
+            Befehl("tap SETTINGS");
+            Befehl("pick pickerConnections Kasse 1");
+            Befehl("tap EDIT");
+            Befehl("type txtBezeichnung Kasse 2");
+            Befehl("toggle tglUseHtml an");
+
+            Befehl("tap SAVEDATA");
+
+            Assert.Equal("Kasse 2", Assert.Single(Verbindungen()).Bezeichnung);
+            Assert.True(Assert.Single(staticVariables.Database.GetAlgSettingsItemsAsync().Result).UseHtml);
+        }
+
+        [Fact]
         public void SavingAfterTheLastConnectionWasDeletedWorks()
         {
             Starte(Kasse());
