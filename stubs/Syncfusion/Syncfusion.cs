@@ -1,6 +1,7 @@
 // Stand-in for Syncfusion's Xamarin controls: SfPdfViewer reads the PDF from the stream's start
 // when InputFileStream is set, keeps the text of its pages and raises DocumentLoaded; SfButton;
-// SyncfusionLicenseProvider keeps the key it is given and validates none.
+// SyncfusionLicenseProvider keeps the key it is given and accepts none as valid, so the viewer's
+// screen line notes beside the document's text that no valid licence is registered.
 using System;
 using System.IO;
 using System.Text;
@@ -58,7 +59,8 @@ namespace Syncfusion.SfPdfViewer.XForms
             return Regex.Replace(sb.ToString(), @"\s+", " ").Trim();
         }
 
-        public override string ToString() => PageText ?? "";
+        public override string ToString() => (PageText ?? "")
+            + (Syncfusion.Licensing.SyncfusionLicenseProvider.IsValid(Syncfusion.Licensing.SyncfusionLicenseProvider.LicenseKey) ? "" : "  (keine gültige Lizenz registriert)");
     }
 }
 
@@ -79,5 +81,8 @@ namespace Syncfusion.Licensing
         {
             LicenseKey = licenseKey;
         }
+
+        /// <summary>No key is valid here.</summary>
+        public static bool IsValid(string licenseKey) => false;
     }
 }
