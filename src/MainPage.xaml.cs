@@ -38,6 +38,7 @@ namespace MobileKasseReports
 			catch (Exception e)
 			{
 				var message = e.Message;
+				throw;
 			}
 
 			pickerAuswertung.ItemsSource = (new List<cArtAuswertung>
@@ -275,6 +276,7 @@ namespace MobileKasseReports
                     catch (Exception ex)
                     {
                         var exMessage = ex.Message;
+                        throw;
                     }
                 }
             }
@@ -542,6 +544,7 @@ namespace MobileKasseReports
 						stackConnection.IsEnabled = true;
 						stackShowReport.IsEnabled = true;
 						var exMessage = ex.Message;
+						await ShowMessagebox("Allg. Fehler: " + ex.Message);
 					}
 					finally
 					{

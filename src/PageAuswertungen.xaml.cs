@@ -148,8 +148,9 @@ namespace MobileKasseReports
                         else
                         {
                             // The viewer and the view model are handed the same stream instance.
-                            // Reselecting an item reuses that stream from wherever it was last
-                            // left.
+                            // Reselecting an item reuses that stream, so it is read from its start
+                            // again.
+                            selItem.DocumentStream.Position = 0;
                             pdfModel.Document    = selItem.DocumentStream;
                             pdfViewerControl.InputFileStream = selItem.DocumentStream;
                             pdfViewerControl.IsVisible = true;
@@ -219,6 +220,7 @@ namespace MobileKasseReports
                        }
                        else
                        {
+                           AktuelleSelektion.DocumentStream.Position = 0;
                            pdfModel.Document = AktuelleSelektion.DocumentStream;
                            pdfViewerControl.InputFileStream = pdfModel.Document;
                            _webViewHtml.IsVisible = false;

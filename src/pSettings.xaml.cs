@@ -20,6 +20,7 @@ namespace MobileKasseReports
             catch (Exception ex)
             {
                 string tst = ex.Message;
+                throw;
             }
         }
 
@@ -214,10 +215,14 @@ namespace MobileKasseReports
                 //SAVEDATA
                 if (myCommand.ClassId == "SAVEDATA")
                 {
-                    // A fresh item is built from the input fields, so any value not copied from
-                    // the form, such as IP, port, user or password, is not taken from the
-                    // previously selected entry.
+                    // A fresh item is built from the input fields, IP, port, user and password
+                    // included, which hold the selected entry's values when it is edited.
                     _selectedConnection = new ConnectionItem();
+                    _selectedConnection.IpAdresse = IpEntry.Text;
+                    int.TryParse(PortEntry.Text, out int port);
+                    _selectedConnection.Port = port;
+                    _selectedConnection.Username = txtUser.Text;
+                    _selectedConnection.Password = txtPw.Text;
                     if (!String.IsNullOrEmpty(txtBezeichnung.Text))
                     {
                         _selectedConnection.Bezeichnung = txtBezeichnung.Text;
@@ -322,10 +327,10 @@ namespace MobileKasseReports
                 //DEL
                 if (myCommand.ClassId == "DELDATA")
                 {
-                    // Delete uses the last selected connection; a result of 0 rows clears the
-                    // input fields before the list is reloaded.
+                    // Delete uses the last selected connection; once a row is deleted the input
+                    // fields are cleared before the list is reloaded.
                     int result = await staticVariables.Database.DeleteSettingItemsAsync(_selectedConnection);
-                    if (result == 0)
+                    if (result != 0)
                     {
                         ClearEingabeFelder();
                     }
@@ -336,6 +341,7 @@ namespace MobileKasseReports
             catch (Exception ex)
             {
                 string tst = ex.Message;
+                ShowMessagebox("Allg. Fehler: " + ex.Message);
             }
             finally
             {
@@ -381,7 +387,7 @@ namespace MobileKasseReports
                 txtID.Text = _selectedConnection.ID.ToString();
                 txtBezeichnung.Text = _selectedConnection.Bezeichnung;
                 IpEntry.Text = _selectedConnection.IpAdresse;
-                // Port is copied as text; the port field is read back nowhere when saving.
+                // Port is copied as text and read back as a number when saving.
                 PortEntry.Text = _selectedConnection.Port.ToString();
                 txtUser.Text = _selectedConnection.Username;
                 txtPw.Text = _selectedConnection.Password;

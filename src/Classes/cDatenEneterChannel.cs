@@ -226,7 +226,7 @@ namespace MobileKasseReports.Classes
 
                 DateTime now = DateTime.Now;
                 // Returns when the reply is longer than one byte, or is a single byte of 0, 1 or
-                // 2. This loop has no time limit.
+                // 2; after 30 seconds without one it returns 3.
                 while (_receivedBytes.Length == 1)
                 {
                     if (_receivedBytes[0] == 2)
@@ -242,6 +242,14 @@ namespace MobileKasseReports.Classes
 
                     if (_receivedBytes[0] == 0)
                     {
+                        return _receivedBytes;
+                    }
+
+                    // After 30 seconds without a reply the result is 3, the same as an unreachable
+                    // server.
+                    if ((DateTime.Now - now).TotalSeconds > 30)
+                    {
+                        _receivedBytes[0] = 3;
                         return _receivedBytes;
                     }
 
@@ -286,7 +294,7 @@ namespace MobileKasseReports.Classes
 
                 DateTime now = DateTime.Now;
                 // Same wait as in GetOnlyFileDataStream: it ends on a multi-byte reply or a single
-                // byte of 0, 1 or 2, with no time limit.
+                // byte of 0, 1 or 2, or after 30 seconds with 3.
                 while (_receivedBytes.Length == 1)
                 {
                     if (_receivedBytes[0] == 2)
@@ -301,6 +309,14 @@ namespace MobileKasseReports.Classes
                   
                     if (_receivedBytes[0] == 0)
                     {
+                        return _receivedBytes;
+                    }
+
+                    // After 30 seconds without a reply the result is 3, the same as an unreachable
+                    // server.
+                    if ((DateTime.Now - now).TotalSeconds > 30)
+                    {
+                        _receivedBytes[0] = 3;
                         return _receivedBytes;
                     }
 
@@ -366,6 +382,14 @@ namespace MobileKasseReports.Classes
                         return _receivedBytes;
                     }
 
+                    // After 30 seconds without a reply the result is 3, the same as an unreachable
+                    // server.
+                    if ((DateTime.Now - now).TotalSeconds > 30)
+                    {
+                        _receivedBytes[0] = 3;
+                        return _receivedBytes;
+                    }
+
                     Task.Delay(5);
                 }
 
@@ -420,6 +444,14 @@ namespace MobileKasseReports.Classes
                         return _receivedBytes;
                     }
 
+                    // After 30 seconds without a reply the result is 3, the same as an unreachable
+                    // server.
+                    if ((DateTime.Now - now).TotalSeconds > 30)
+                    {
+                        _receivedBytes[0] = 3;
+                        return _receivedBytes;
+                    }
+
                     // Polls every 10 ms instead of 5. The exit rules match the other requests.
                     Task.Delay(10);
                 }
@@ -436,7 +468,7 @@ namespace MobileKasseReports.Classes
         }
 
         /// <summary>
-        /// This is the one request with a time limit, so callers get an answer within about 30
+        /// Like the other requests it has a time limit, so callers get an answer within about 30
         /// seconds even if the server stays silent.
         /// </summary>
         public byte[] CheckCloudServerConnection(string id)

@@ -32,7 +32,8 @@ namespace MobileKasseReports.Classes
 
         /// <summary>
         /// Sendet die Anfrage und wartet wie die übrigen Anfragen auf eine Antwort länger als ein
-        /// Byte oder auf ein einzelnes Byte 0, 1 oder 2; ohne Verbindung oder bei einem Fehler 3.
+        /// Byte oder auf ein einzelnes Byte 0, 1 oder 2; ohne Verbindung, bei einem Fehler oder nach
+        /// 30 Sekunden ohne Antwort 3.
         /// </summary>
         byte[] SendRequestAndWait(RequestMessage request)
         {
@@ -49,10 +50,17 @@ namespace MobileKasseReports.Classes
             {
                 mySender.SendRequestMessage(request);
 
+                DateTime now = DateTime.Now;
                 while (_receivedBytes.Length == 1)
                 {
                     if (_receivedBytes[0] == 0 || _receivedBytes[0] == 1 || _receivedBytes[0] == 2)
                     {
+                        return _receivedBytes;
+                    }
+
+                    if ((DateTime.Now - now).TotalSeconds > 30)
+                    {
+                        _receivedBytes[0] = 3;
                         return _receivedBytes;
                     }
 

@@ -32,7 +32,7 @@ namespace MobileKasseReports.Classes
                 string path = pathInfo.GetExternalCacheDir();
                 string path2 = path + "/MrTraceLog.log";
 
-                File.AppendAllText(path2, DateTime.Now.ToString("hh:mm:ss.fff") + " " + message + Environment.NewLine);
+                File.AppendAllText(path2, DateTime.Now.ToString("HH:mm:ss.fff") + " " + message + Environment.NewLine);
             }
             catch (Exception)
             {
@@ -211,8 +211,12 @@ namespace MobileKasseReports.Classes
 
                     // Create intent for installation
                     Intent apkIntent1 = new Intent(Intent.ActionView);
-                    apkIntent1.SetDataAndType(global::Android.Net.Uri.FromFile(new Java.IO.File(updateFile)), "application/vnd.android.package-archive");
-                    apkIntent1.SetFlags(ActivityFlags.NewTask);
+                    // From Android 7 on, the file goes to the installer through the file provider.
+                    global::Android.Net.Uri apkUri = (int)global::Android.OS.Build.VERSION.SdkInt >= 24
+                        ? Android.Support.V4.Content.FileProvider.GetUriForFile(Android.App.Application.Context, "com.PELRIVEX_X3000.MobileKasse.fileprovider", new Java.IO.File(updateFile))
+                        : global::Android.Net.Uri.FromFile(new Java.IO.File(updateFile));
+                    apkIntent1.SetDataAndType(apkUri, "application/vnd.android.package-archive");
+                    apkIntent1.SetFlags(ActivityFlags.NewTask | ActivityFlags.GrantReadUriPermission);
                     Xamarin.Forms.Forms.Context.StartActivity(apkIntent1);
 
                     // Close Application to install
@@ -282,7 +286,7 @@ namespace MobileKasseReports.Classes
                 long l = 0;
                 if (decimal.TryParse(s, out d))
                 {
-                    l = (int)(d);
+                    l = (long)(d);
                 }
                 else
                 {
@@ -464,7 +468,7 @@ namespace MobileKasseReports.Classes
 
         public static string GetStringFromKurs(string data)
         {
-            double n = Math.Round(double.Parse(data.Trim()) / 1000000.0d, 2);
+            double n = Math.Round(double.Parse(data.Trim()) / 1000000.0d, 6);
             return string.Format("{0:F6}", n);
         }
 

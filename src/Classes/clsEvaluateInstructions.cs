@@ -333,9 +333,8 @@ namespace MobileKasseReports.Classes
                         var retval2 = await SendInstAndEvaluate(Retval2, "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-O-W":
-                        // This server text also sends CLEARPASSWORD before the warning is shown.
-                        // If the top page is not a MainPage, the message is sent with a null
-                        // sender.
+                        // This server text also sends CLEARPASSWORD before the warning is shown,
+                        // when the top page is a MainPage.
                         if (retval[1].Contains("Bediener fehlt im Bedienerstamm"))
                         {
                             MainPage mainpageDefault = null;
@@ -345,7 +344,10 @@ namespace MobileKasseReports.Classes
                             {
                                 mainpageDefault = mpD as MainPage;
                             }
-                            MessagingCenter.Send<MainPage>(mainpageDefault, "CLEARPASSWORD");
+                            if (mainpageDefault != null)
+                            {
+                                MessagingCenter.Send<MainPage>(mainpageDefault, "CLEARPASSWORD");
+                            }
                         }
                         string Retval3 = await EvaluateMessagebox(MessageboxArt.MBOX_O_W, retval[1], Navigation);
                         var retval3 = await SendInstAndEvaluate(Retval3, "", Navigation, EvalMode.SendAndGet);
@@ -536,9 +538,10 @@ namespace MobileKasseReports.Classes
         }
 
         /// <summary>
-        /// Fetches a file from the server. A one-byte answer of 1 means "not ready": the server is
-        /// polled every 25 ms until a reply longer than one byte arrives. Every failure or other
-        /// answer gives new byte[1], which holds a single zero byte.
+        /// Fetches a file from the server. A reply longer than one byte is the file. A one-byte answer
+        /// of 1 means "not ready": the server is polled every 25 ms until a reply longer than one
+        /// byte arrives, for about 120 seconds. Every failure or other answer gives new byte[1],
+        /// which holds a single zero byte.
         /// </summary>
         public static byte[] GetBytesFromFileMfServer(string filename)
         {
@@ -562,9 +565,8 @@ namespace MobileKasseReports.Classes
                     }
                 }
 
-                // After decompressLarge, a real file is longer than one byte, yet such a result
-                // falls to the else branch below. Only the path through the poll loop returns file
-                // data.
+                // After decompressLarge, a real file is longer than one byte and is returned in the
+                // else branch below.
                 if (retval.Length == 1)
                 {
                     if (retval[0] == 1)
@@ -600,6 +602,11 @@ namespace MobileKasseReports.Classes
                             {
                                 return decompressLarge(bt, false);
                             }
+
+                            if ((DateTime.Now - dt).TotalSeconds > 120)
+                            {
+                                return new byte[1];
+                            }
                         }
                     }
                     else
@@ -609,7 +616,7 @@ namespace MobileKasseReports.Classes
                 }
                 else
                 {
-                    return new byte[1];
+                    return retval;
                 }
             }
             catch(Exception )
@@ -620,7 +627,7 @@ namespace MobileKasseReports.Classes
 
         /// <summary>
         /// Same protocol as GetBytesFromFileMfServer, but always over the Android service client.
-        /// Here polling gives up after about 120 seconds and returns new byte[1].
+        /// Here too polling gives up after about 120 seconds and returns new byte[1].
         /// </summary>
         public static byte[] GetBytesFromFile(string filename)
         {
@@ -655,7 +662,7 @@ namespace MobileKasseReports.Classes
             }
             else
             {
-                return new byte[1];
+                return retval;
             }
         }
 
@@ -798,7 +805,7 @@ namespace MobileKasseReports.Classes
 
                 // "GETDATA" means the answer is not ready yet. The server is polled every 10 ms
                 // until a frame other than "RETRY" arrives. That frame then takes the place of the
-                // first reply.
+                // first reply; after about 120 seconds of "RETRY" the reply is "TIMEOUT".
                 if (retval[0] == "GETDATA")
                 {
                     DateTime dt = DateTime.Now;
@@ -838,6 +845,12 @@ namespace MobileKasseReports.Classes
 
                         if (retval[0] != "RETRY")
                         {
+                            break;
+                        }
+
+                        if ((DateTime.Now - dt).TotalSeconds > 120)
+                        {
+                            retval = new string[] { "TIMEOUT" };
                             break;
                         }
                     }

@@ -66,6 +66,7 @@ namespace MobileKasseReports.Classes
                     catch (Exception ex)
                     {
                         string ok = ex.Message;
+                        throw;
                     }
                 }
                 return database;

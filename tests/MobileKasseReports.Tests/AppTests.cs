@@ -69,7 +69,9 @@ namespace MobileKasseReports.Tests
         [Fact]
         public void EditUpdatesTheConnectionAndKeepsTheHtmlSwitch()
         {
-            Starte(Kasse());
+            ConnectionItem kasse = Kasse();
+            (kasse.IpAdresse, kasse.Port, kasse.Username, kasse.Password) = ("kassenrechner", 8080, "chef", "geheim");
+            Starte(kasse);
             Befehl("tap SETTINGS");
             Befehl("pick pickerConnections Kasse 1");
             Befehl("tap EDIT");
@@ -78,7 +80,8 @@ namespace MobileKasseReports.Tests
 
             Befehl("tap SAVEDATA");
 
-            Assert.Equal("Kasse 2", Assert.Single(Verbindungen()).Bezeichnung);
+            ConnectionItem v = Assert.Single(Verbindungen());
+            Assert.Equal(("Kasse 2", "kassenrechner", 8080, "chef", "geheim"), (v.Bezeichnung, v.IpAdresse, v.Port, v.Username, v.Password));
             Assert.True(Assert.Single(staticVariables.Database.GetAlgSettingsItemsAsync().Result).UseHtml);
         }
 
@@ -97,6 +100,11 @@ namespace MobileKasseReports.Tests
 
             Assert.Equal("Kasse 3", Assert.Single(Verbindungen()).Bezeichnung);
             Assert.Single(staticVariables.Database.GetAlgSettingsItemsAsync().Result);
+
+            // A delete that fails is reported.
+            Starte();
+            Befehl("tap ADD");
+            Assert.Contains("[Meldung] Hinweis: Allg. Fehler: ", Befehl("tap DELDATA"));
         }
 
         [Fact]
@@ -110,6 +118,21 @@ namespace MobileKasseReports.Tests
 
             Assert.Contains("Verbindung zu Cloudserver vorhanden! ID wurde registriert.", bild);
             Assert.Contains("[Meldung] Hinweis: Verbindungsaufbau erfolgreich!", bild);
+            Befehl("answer OK");
+
+            // The operator warning is shown and answered on this page too.
+            Server.Anweisungen["TESTCONNECTION-MR"] = "MBOX-O-W|Bediener fehlt im Bedienerstamm";
+            try
+            {
+                Protokoll();
+                Assert.Contains("[Meldung] Warnung: Bediener fehlt im Bedienerstamm", Befehl("tap TESTCONNECTION-MR"));
+                Befehl("answer OK");
+                Assert.Equal("GETDATA OK", Protokoll().Last());
+            }
+            finally
+            {
+                Server.Anweisungen.Remove("TESTCONNECTION-MR");
+            }
         }
 
         [Fact]
