@@ -107,7 +107,7 @@ namespace MobileKasseReports
 			var list2 = await staticVariables.Database.GetAlgSettingsItemsAsync();
 			if (list2.Count > 0)
 			{
-				staticVariables.AllgemeineSetttings = list2[0];
+				staticVariables.AllgemeineSettings = list2[0];
 			}
 			_refreshSettings = false;
 			return true;
@@ -154,7 +154,7 @@ namespace MobileKasseReports
 			return string.Format("{0:D2}", d.Year - 2000) + string.Format("{0:D2}", d.Month) + string.Format("{0:D2}", d.Day);
 		}
 
-		private async Task InitConnnection()
+		private async Task InitConnection()
 		{
 			try
 			{
@@ -358,7 +358,7 @@ namespace MobileKasseReports
 						if (btn == "REFRESH")
 						{
 							_refreshSettings = true;
-							await InitConnnection();
+							await InitConnection();
 						}
 						else if (btn == "LOGOUT")
 						{
@@ -399,7 +399,7 @@ namespace MobileKasseReports
 								{
 									await ShowMessagebox("Das Interface wurde neu gestartet");
 									_kasseRestarted = true;
-									await InitConnnection();
+									await InitConnection();
 								}
 							}
 							else
@@ -647,7 +647,7 @@ namespace MobileKasseReports
             {
                 _selectedConnection = picker.SelectedItem as ConnectionItem;
 
-                await InitConnnection();
+                await InitConnection();
             }
 		}
 
@@ -656,7 +656,7 @@ namespace MobileKasseReports
 			if (_selectedAuswertungItem != null)
 			{
 				string fileType = ".pdf";
-				if (staticVariables.AllgemeineSetttings.UseHtml)
+				if (staticVariables.AllgemeineSettings.UseHtml)
 				{
 					fileType = ".html";
 				}
@@ -689,7 +689,7 @@ namespace MobileKasseReports
 
 					// On Android the HTML is read into a string for display. This moves the stream
 					// to its end, but the same stream is still stored as DocumentStream.
-					if (staticVariables.AllgemeineSetttings.UseHtml && Device.RuntimePlatform == "Android")
+					if (staticVariables.AllgemeineSettings.UseHtml && Device.RuntimePlatform == "Android")
 					{
 						StreamReader sr = new StreamReader(memStreamPdf);
 						var htmlString = sr.ReadToEnd();

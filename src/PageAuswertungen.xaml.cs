@@ -61,7 +61,7 @@ namespace MobileKasseReports
         /// </summary>
         public void ClearReportInViewer()
         {
-            if (staticVariables.AllgemeineSetttings.UseHtml && Device.RuntimePlatform == Device.Android)
+            if (staticVariables.AllgemeineSettings.UseHtml && Device.RuntimePlatform == Device.Android)
             {
                 pickerAuswertungen.SelectedIndex = -1;
                 _webViewHtml.Source              = new HtmlWebViewSource { Html = string.Empty };
@@ -82,7 +82,7 @@ namespace MobileKasseReports
         /// </summary>
         public void ClearReportInViewerHistory()
         {
-            if (staticVariables.AllgemeineSetttings.UseHtml && Device.RuntimePlatform == Device.Android)
+            if (staticVariables.AllgemeineSettings.UseHtml && Device.RuntimePlatform == Device.Android)
             {
                 pickerAuswertungen.SelectedIndex = -1;
                 _webViewHtml.Source              = new HtmlWebViewSource { Html = string.Empty };
@@ -134,7 +134,7 @@ namespace MobileKasseReports
                     SelectedAuswertung selItem = selectedPicker.SelectedItem as SelectedAuswertung;
                     if (selItem != null)
                     {
-                        if (staticVariables.AllgemeineSetttings.UseHtml && Device.RuntimePlatform == Device.Android)
+                        if (staticVariables.AllgemeineSettings.UseHtml && Device.RuntimePlatform == Device.Android)
                         {
                             HtmlWebViewSource htmlSource = new HtmlWebViewSource();
                             htmlSource.Html = selItem.HtmlViewString;
@@ -210,7 +210,7 @@ namespace MobileKasseReports
 
                    try
                    {
-                       if (staticVariables.AllgemeineSetttings.UseHtml && Device.RuntimePlatform == Device.Android)
+                       if (staticVariables.AllgemeineSettings.UseHtml && Device.RuntimePlatform == Device.Android)
                        {
                            HtmlWebViewSource htmlSource = new HtmlWebViewSource();
                            htmlSource.Html = AktuelleSelektion.HtmlViewString;

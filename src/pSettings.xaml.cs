@@ -69,7 +69,7 @@ namespace MobileKasseReports
                 if (li2.Count > 0)
                 {
                     tglUseHtml.IsToggled = li2[0].UseHtml;
-                    staticVariables.AllgemeineSetttings = li2[0];
+                    staticVariables.AllgemeineSettings = li2[0];
                 }
             }
             catch (Exception ex)
@@ -293,16 +293,16 @@ namespace MobileKasseReports
                     }
 
                     //Sonstige Settings
-                    staticVariables.AllgemeineSetttings.UseHtml = tglUseHtml.IsToggled;
+                    staticVariables.AllgemeineSettings.UseHtml = tglUseHtml.IsToggled;
 
-                    var liAlg = await staticVariables.Database.GetAlgSettingsItemAsync(staticVariables.AllgemeineSetttings.ID);
+                    var liAlg = await staticVariables.Database.GetAlgSettingsItemAsync(staticVariables.AllgemeineSettings.ID);
                     if (liAlg == null)
                     {
-                        await staticVariables.Database.SaveAlgSettingsItemAsync(staticVariables.AllgemeineSetttings);
+                        await staticVariables.Database.SaveAlgSettingsItemAsync(staticVariables.AllgemeineSettings);
                     }
                     else
                     {
-                        await staticVariables.Database.UpdateAlgSettingsItemAsync(staticVariables.AllgemeineSetttings);
+                        await staticVariables.Database.UpdateAlgSettingsItemAsync(staticVariables.AllgemeineSettings);
                     }
                     //Daten neu laden
                     LoadSettings();

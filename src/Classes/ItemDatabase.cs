@@ -155,7 +155,7 @@ namespace MobileKasseReports.Classes
             return database.DeleteAllAsync<AlgSettings>();
         }
 
-        public Task<int> DeleteSAlgettingItemsAsync(AlgSettings item)
+        public Task<int> DeleteAlgSettingItemsAsync(AlgSettings item)
         {
             return database.DeleteAsync(item);
         }

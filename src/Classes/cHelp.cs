@@ -300,7 +300,7 @@ namespace MobileKasseReports.Classes
             }
         }
 
-        public static string ConStringToDoubleString(string text)
+        public static string ConvStringToDoubleString(string text)
         {
             try
             {

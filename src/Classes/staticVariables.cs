@@ -35,7 +35,7 @@ namespace MobileKasseReports.Classes
         public static string CommunicationID = "12345";
         public static bool IsEneterFramework = true;
 
-        public static AlgSettings AllgemeineSetttings = new AlgSettings();
+        public static AlgSettings AllgemeineSettings = new AlgSettings();
 
         public static List<SelectedAuswertung> SelAuswertungenListe = null; 
 

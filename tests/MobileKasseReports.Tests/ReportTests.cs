@@ -129,7 +129,7 @@ namespace MobileKasseReports.Tests
         public void HtmlReportIsShownInTheWebView()
         {
             Angemeldet();
-            staticVariables.AllgemeineSetttings.UseHtml = true;
+            staticVariables.AllgemeineSettings.UseHtml = true;
             Befehl("pick pickerAuswertung Zahlungsaufstellung");
             Befehl("date datVon heute-2");
 

@@ -39,7 +39,7 @@ namespace MobileKasseReports.Tests
             MessagingCenter.Unsubscribe<MainPage>(((NavigationPage)Application.Current.MainPage).RootPage, "CLEARPASSWORD");
             staticVariables.Database.DeleteAllSettingsItemsAsync().Wait();
             staticVariables.Database.DeleteAllAlgSettingsItemsAsync().Wait();
-            staticVariables.AllgemeineSetttings = new AlgSettings();
+            staticVariables.AllgemeineSettings = new AlgSettings();
             cDatenEneterChannel.Instance.ResetEneterClient();
             foreach (ConnectionItem v in verbindungen)
                 staticVariables.Database.SaveSettingsItemAsync(v).Wait();
