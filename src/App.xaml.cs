@@ -36,9 +36,9 @@ namespace MobileKasseReports
 
             // The switch acts on 1, 2 and 3. Code 0 and any other value skip straight to the
             // connection test.
-            int x = cHelp.ReadUpdateFile();
+            int updateStatus = cHelp.ReadUpdateFile();
 
-            switch(x)
+            switch(updateStatus)
             {
                 case 1:
                     AlertConfig ac = new AlertConfig();
@@ -71,8 +71,8 @@ namespace MobileKasseReports
 
                         if(result == true)
                         {
-                            var _platformPathInfo = DependencyService.Get<IPlatformPathInfo>();
-                            var externalFilesDir = _platformPathInfo.GetExternalCacheDir();
+                            var platformPathInfo = DependencyService.Get<IPlatformPathInfo>();
+                            var externalFilesDir = platformPathInfo.GetExternalCacheDir();
                             
                             string fileName = externalFilesDir + "/reupdate.txt";
 

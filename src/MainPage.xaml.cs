@@ -194,16 +194,16 @@ namespace MobileKasseReports
                     var checkResult = await CheckOrResetConnection();
                     if (!checkResult) return; //Check or reset has encountered an error -> error is displayed in the method
 
-                    var resto = await clsEvaluateInstructions.SendInstAndEvaluate("TESTCONNECTION-MR", staticVariables.CommunicationID, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+                    var antwort = await clsEvaluateInstructions.SendInstAndEvaluate("TESTCONNECTION-MR", staticVariables.CommunicationID, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
                     await Task.Delay(250);
-                    if (resto == "TIMEOUT")
+                    if (antwort == "TIMEOUT")
                     {
                         await ShowMessagebox("Kassenprogramm antwortet nicht! Nochmals probieren!");
                         _isInAction = false;
                         UserDialogs.Instance.HideLoading();
                         return;
                     }
-                    else if (resto.Contains("TIMEOUT-CONNECTION"))
+                    else if (antwort.Contains("TIMEOUT-CONNECTION"))
                     {
                         await ShowMessagebox("Server ist nicht erreichbar! Keine Verbindung möglich!");
                         _isInAction = false;
@@ -219,9 +219,9 @@ namespace MobileKasseReports
 							bool checking = true;
 							while (checking)
 							{
-								resto = await clsEvaluateInstructions.SendInstAndEvaluate("CHECKIFRUNNING", "", Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+								antwort = await clsEvaluateInstructions.SendInstAndEvaluate("CHECKIFRUNNING", "", Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 								await Task.Delay(250);
-								if (resto == "ISRUNNING")
+								if (antwort == "ISRUNNING")
 								{
 									checking = false;
 								}
@@ -232,9 +232,9 @@ namespace MobileKasseReports
 						}
 						else
 						{
-							resto = await clsEvaluateInstructions.SendInstAndEvaluate("CHECKIFRUNNING", "", Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+							antwort = await clsEvaluateInstructions.SendInstAndEvaluate("CHECKIFRUNNING", "", Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 							await Task.Delay(250);
-							if (resto == "NOTRUNNING")
+							if (antwort == "NOTRUNNING")
 							{
 								await ShowMessagebox("Kasseninterface ist nicht gestartet! Bitte wenden sie sich an ihren Händler!");
 								_isInAction = false;
@@ -387,15 +387,15 @@ namespace MobileKasseReports
 						}
 						else if (btn == "CODE")
 						{
-							string resto;
+							string antwort;
 
 							// Typing the literal word "restart" sends a restart instruction
 							// instead of a login code. After RESTART-OK the connection is set up
 							// again.
 							if (txtAnmeldung.Text == "restart")
 							{
-								resto = await clsEvaluateInstructions.SendInstAndEvaluate("RESTART", "", Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
-								if (resto == "RESTART-OK")
+								antwort = await clsEvaluateInstructions.SendInstAndEvaluate("RESTART", "", Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+								if (antwort == "RESTART-OK")
 								{
 									await ShowMessagebox("Das Interface wurde neu gestartet");
 									_kasseRestarted = true;
@@ -407,7 +407,7 @@ namespace MobileKasseReports
 								_typedCode = txtAnmeldung.Text;
 								// The typed code is kept in _typedCode. ShowReportSelection stores
 								// it as the saved code once the login succeeds.
-								resto = await clsEvaluateInstructions.SendInstAndEvaluate(txtAnmeldung.Text, "", Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+								antwort = await clsEvaluateInstructions.SendInstAndEvaluate(txtAnmeldung.Text, "", Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 							}
 
 						}
@@ -466,7 +466,7 @@ namespace MobileKasseReports
 									// and the toggle is sent as "0" or "1".
 									ergString = idiom + "|" + gruppierung + "|" + _selectedAusgabeart.Index.ToString() + "|" + toggled;
 
-									var resto = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+									var antwort = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 
 									UserDialogs.Instance.HideLoading();
 
@@ -497,7 +497,7 @@ namespace MobileKasseReports
 										// GetDateFromDateTime.
 										ergString = von + "|" + bis + "|" + idiom;
 
-										var resto = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+										var antwort = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 										UserDialogs.Instance.HideLoading();
 									}
 								}
@@ -528,7 +528,7 @@ namespace MobileKasseReports
 									{
 										ergString = von + "|" + bis + "|" + idiom;
 
-										var resto = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+										var antwort = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 										UserDialogs.Instance.HideLoading();
 									}
 								}

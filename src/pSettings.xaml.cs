@@ -133,7 +133,7 @@ namespace MobileKasseReports
 
             // The original colour is kept so the finally block can restore it after the button has
             // been shown red while busy.
-            var vglColor = myCommand.BackgroundColor;
+            var alteFarbe = myCommand.BackgroundColor;
             myCommand.IsEnabled = false;
             myCommand.BackgroundColor = Color.Red;
             try
@@ -279,11 +279,11 @@ namespace MobileKasseReports
 
 
                     //update oder save?
-                    var li = await staticVariables.Database.GetItemAsync(_selectedConnection.ID);
+                    var gespeichertesItem = await staticVariables.Database.GetItemAsync(_selectedConnection.ID);
                     // Insert or update is chosen by whether a row with this ID already exists; ID
                     // 0 from the add path takes the insert branch unless a row with ID 0 is
                     // stored.
-                    if (li == null)
+                    if (gespeichertesItem == null)
                     {
                         await staticVariables.Database.SaveSettingsItemAsync(_selectedConnection);
                     }
@@ -295,8 +295,8 @@ namespace MobileKasseReports
                     //Sonstige Settings
                     staticVariables.AllgemeineSettings.UseHtml = tglUseHtml.IsToggled;
 
-                    var liAlg = await staticVariables.Database.GetAlgSettingsItemAsync(staticVariables.AllgemeineSettings.ID);
-                    if (liAlg == null)
+                    var gespeicherteAlgSettings = await staticVariables.Database.GetAlgSettingsItemAsync(staticVariables.AllgemeineSettings.ID);
+                    if (gespeicherteAlgSettings == null)
                     {
                         await staticVariables.Database.SaveAlgSettingsItemAsync(staticVariables.AllgemeineSettings);
                     }
@@ -347,7 +347,7 @@ namespace MobileKasseReports
             {
                 myCommand.IsEnabled = true;
 
-                myCommand.BackgroundColor = vglColor;
+                myCommand.BackgroundColor = alteFarbe;
                 _isInAction = false;
             }
         }

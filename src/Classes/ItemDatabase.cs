@@ -61,20 +61,20 @@ namespace MobileKasseReports.Classes
             {
                 // A ConnectionItem table without a Code column counts as outdated.
                 // CreateTableAsync then adds the missing columns and keeps the existing rows.
-                var platte = await database.GetTableInfoAsync("ConnectionItem");
-                bool notok = true;
-                foreach (var befehl in platte)
+                var spalten = await database.GetTableInfoAsync("ConnectionItem");
+                bool codeFehlt = true;
+                foreach (var spalte in spalten)
                 {
-                    if (befehl.Name == "Code")
+                    if (spalte.Name == "Code")
                     {
-                        notok = false;
+                        codeFehlt = false;
                     }
                 }
-                if (notok)
+                if (codeFehlt)
                 {
                     await database.CreateTableAsync<ConnectionItem>();
                     database.CreateTableAsync<AlgSettings>().Wait();
-                    notok = false;
+                    codeFehlt = false;
                 }
 
                 return true;

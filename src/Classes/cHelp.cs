@@ -326,7 +326,7 @@ namespace MobileKasseReports.Classes
         {
             decimal d;
             int n;
-            string IncorrectConversion = "+";
+            string vorzeichen = "+";
 
             try
             {
@@ -335,11 +335,11 @@ namespace MobileKasseReports.Classes
                     n = (int)Math.Round(d * 100);
                     if (n >= 0)
                     {
-                        IncorrectConversion = "+";
+                        vorzeichen = "+";
                     }
                     else
                     {
-                        IncorrectConversion = "-";
+                        vorzeichen = "-";
                         n *= -1;
                     }
                 }
@@ -347,11 +347,11 @@ namespace MobileKasseReports.Classes
                 {
                     n = 0;
                 }
-                return IncorrectConversion + "|" + string.Format("{0:D7}", n);
+                return vorzeichen + "|" + string.Format("{0:D7}", n);
             }
             catch (Exception)
             {
-                return IncorrectConversion + "|" + string.Format("{0:D7}", 0);
+                return vorzeichen + "|" + string.Format("{0:D7}", 0);
             }
         }
 
@@ -359,7 +359,7 @@ namespace MobileKasseReports.Classes
         {
             decimal d;
             int n;
-            string IncorrectConversion = "+";
+            string vorzeichen = "+";
 
             try
             {
@@ -368,11 +368,11 @@ namespace MobileKasseReports.Classes
                     n = (int)Math.Round(d * 100);
                     if (n >= 0)
                     {
-                        IncorrectConversion = "+";
+                        vorzeichen = "+";
                     }
                     else
                     {
-                        IncorrectConversion = "-";
+                        vorzeichen = "-";
                         n *= -1;
                     }
                 }
@@ -380,11 +380,11 @@ namespace MobileKasseReports.Classes
                 {
                     n = 0;
                 }
-                return IncorrectConversion + "|" + string.Format("{0:D9}", n);
+                return vorzeichen + "|" + string.Format("{0:D9}", n);
             }
             catch (Exception)
             {
-                return IncorrectConversion + "|" + string.Format("{0:D9}", 0);
+                return vorzeichen + "|" + string.Format("{0:D9}", 0);
             }
         }
 
@@ -551,20 +551,20 @@ namespace MobileKasseReports.Classes
         {
             try
             {
-                Boolean bl = false;
+                Boolean hatNachkommastellen = false;
                 long i = long.Parse(data.Substring(data.Length - 2, 2));
                 if (i > 0)
                 {
-                    bl = true;
+                    hatNachkommastellen = true;
                 }
                 else
                 {
-                    bl = false;
+                    hatNachkommastellen = false;
                 }
                 double n = Math.Round(double.Parse(data.Trim()) / 100.0d, 2);
                 if (n > 0)
                 {
-                    if (bl)
+                    if (hatNachkommastellen)
                     {
                         return string.Format("{0:F2}", n);
                     }

@@ -199,29 +199,29 @@ namespace MobileKasseReports.Classes
         /// Returns every element except the first one handled. The work runs in parallel, so the
         /// order of the result is not fixed.
         /// </summary>
-        private static async Task<List<string>> GetStringList(string[] vglar)
+        private static async Task<List<string>> GetStringList(string[] eintraege)
         {
-            List<string> retvalu = new List<string>();
+            List<string> ergebnis = new List<string>();
 
-            bool firstds = true;
+            bool erster = true;
 
             Task t = Task.Run(() =>
             {
-                Parallel.ForEach(vglar, s =>
+                Parallel.ForEach(eintraege, s =>
                 {
-                    if (firstds == true)
+                    if (erster == true)
                     {
-                        firstds = false;
+                        erster = false;
                         return;
                     }
 
-                    retvalu.Add(s);
+                    ergebnis.Add(s);
                 });
             });
 
             await t;
 
-            return retvalu;
+            return ergebnis;
         }
 
         /// <summary>
@@ -302,7 +302,7 @@ namespace MobileKasseReports.Classes
                     // exactly two lines, retval[1] is used as it is. The dialog is shown with its
                     // own MBOX_O_I_X style.
                     case "MBOX-O-I-X":
-                            string Retval23;
+                            string antwort;
                             if (retval.Length > 2)
                             {
                                 StringBuilder sb1 = new StringBuilder();
@@ -316,13 +316,13 @@ namespace MobileKasseReports.Classes
                                     }
                                     sb1.Append(s + " ");
                                 }
-                                Retval23 = await EvaluateMessagebox(MessageboxArt.MBOX_O_I_X, sb1.ToString(), Navigation);
+                                antwort = await EvaluateMessagebox(MessageboxArt.MBOX_O_I_X, sb1.ToString(), Navigation);
                             }
                             else
                             {
-                                Retval23 = await EvaluateMessagebox(MessageboxArt.MBOX_O_I_X, retval[1], Navigation);
+                                antwort = await EvaluateMessagebox(MessageboxArt.MBOX_O_I_X, retval[1], Navigation);
                             }
-                            var retval25 = await SendInstAndEvaluate(Retval23, "", Navigation, EvalMode.SendAndGet);
+                            var retval25 = await SendInstAndEvaluate(antwort, "", Navigation, EvalMode.SendAndGet);
                             break;
                     case "MBOX-O-C":
                         string Retval1 = await EvaluateMessagebox(MessageboxArt.MBOX_O_C, retval[1], Navigation);
@@ -901,45 +901,45 @@ namespace MobileKasseReports.Classes
                 // A reply can carry several instructions, separated by a line reading "NEWINST".
                 // For example, "MBOX-O-I", "Hallo", "NEWINST", "SHOW-REPORT" becomes two blocks.
                 // If the reply starts with NEWINST, the first block is empty.
-                List<List<string>> vglar = new List<List<string>>();
+                List<List<string>> bloecke = new List<List<string>>();
 
-                List<string> vglar1 = new List<string>();
+                List<string> aktBlock = new List<string>();
 
                 foreach (string s in retval)
                 {
                     if (s == "NEWINST")
                     {
-                        vglar.Add(vglar1);
-                        vglar1 = new List<string>();
+                        bloecke.Add(aktBlock);
+                        aktBlock = new List<string>();
                     }
                     else
                     {
-                        vglar1.Add(s);
+                        aktBlock.Add(s);
                     }
                 }
-                vglar.Add(vglar1);
+                bloecke.Add(aktBlock);
 
                 // With several blocks, each one is run in order and awaited before the next
                 // starts. Only the last block is passed returnImmediatly = false. In this branch
                 // the method falls through to return "NOFILE" rather than the result of any block.
-                if (vglar.Count > 1)
+                if (bloecke.Count > 1)
                 {
                     int i = 0; 
-                    int vgli = vglar.Count;
-                    foreach (List<string> lsa in vglar)
+                    int anzahlBloecke = bloecke.Count;
+                    foreach (List<string> block in bloecke)
                     {
                         i++;
-                        if (i == vgli)
-                            await EvaluateCommands(lsa.ToArray(), Navigation,false);
+                        if (i == anzahlBloecke)
+                            await EvaluateCommands(block.ToArray(), Navigation,false);
                         else
-                            await EvaluateCommands(lsa.ToArray(), Navigation,true);
+                            await EvaluateCommands(block.ToArray(), Navigation,true);
                     }
                 }
                 else
                 {
                     // A single block returns its result straight to the caller. This result is
                     // what lets "NO-INSTRUCTION" reach the caller as "STARTAPP".
-                    var vgl = await EvaluateCommands(vglar[0].ToArray(), Navigation,false);
+                    var vgl = await EvaluateCommands(bloecke[0].ToArray(), Navigation,false);
                     return vgl;
                 }
             }
@@ -979,41 +979,41 @@ namespace MobileKasseReports.Classes
 
                 
 
-                List<List<string>> vglar = new List<List<string>>();
+                List<List<string>> bloecke = new List<List<string>>();
 
-                List<string> vglar1 = new List<string>();
+                List<string> aktBlock = new List<string>();
 
                 // The reply is split on NEWINST in the same way as in the overload above.
                 foreach (string s in retval)
                 {
                     if (s == "NEWINST")
                     {
-                        vglar.Add(vglar1);
-                        vglar1 = new List<string>();
+                        bloecke.Add(aktBlock);
+                        aktBlock = new List<string>();
                     }
                     else
                     {
-                        vglar1.Add(s);
+                        aktBlock.Add(s);
                     }
                 }
-                vglar.Add(vglar1);
+                bloecke.Add(aktBlock);
 
-                if (vglar.Count > 1)
+                if (bloecke.Count > 1)
                 {
                     int i = 0;
-                    int vgli = vglar.Count;
-                    foreach (List<string> lsa in vglar)
+                    int anzahlBloecke = bloecke.Count;
+                    foreach (List<string> block in bloecke)
                     {
                         i++;
-                        if (i == vgli)
-                            await EvaluateCommands(lsa.ToArray(), Navigation, false);
+                        if (i == anzahlBloecke)
+                            await EvaluateCommands(block.ToArray(), Navigation, false);
                         else
-                            await EvaluateCommands(lsa.ToArray(), Navigation, true);
+                            await EvaluateCommands(block.ToArray(), Navigation, true);
                     }
                 }
                 else
                 {
-                    var vgl = await EvaluateCommands(vglar[0].ToArray(), Navigation, false);
+                    var vgl = await EvaluateCommands(bloecke[0].ToArray(), Navigation, false);
                     return vgl;
                 }
             }

@@ -46,7 +46,7 @@ namespace MobileKasseReports.Droid
 
             if (e.PropertyName == "Uri")
             {
-                var uri = (this.Element as CustomWebView);
+                var webView = (this.Element as CustomWebView);
 
                 Control.Settings.AllowUniversalAccessFromFileURLs = true;
                 Control.Settings.AllowFileAccessFromFileURLs = true;
@@ -55,11 +55,11 @@ namespace MobileKasseReports.Droid
                 Control.Settings.BuiltInZoomControls = true;
                 Control.SetWebChromeClient(new Android.Webkit.WebChromeClient());
 
-                if (File.Exists(uri.Uri))
+                if (File.Exists(webView.Uri))
                 {
-                    var filename = string.Format("file:///android_asset/pdfviewer/index.html?file={0}", uri.Uri);
+                    var url = string.Format("file:///android_asset/pdfviewer/index.html?file={0}", webView.Uri);
 
-                    Control.LoadUrl(filename);
+                    Control.LoadUrl(url);
                 }
 
                 return;
