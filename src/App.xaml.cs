@@ -32,8 +32,6 @@ namespace MobileKasseReports
 
         public async void TestVerbindung()
         {
-            string retStr;
-
             // The switch acts on 1, 2 and 3. Code 0 and any other value skip straight to the
             // connection test.
             int updateStatus = cHelp.ReadUpdateFile();
@@ -54,7 +52,7 @@ namespace MobileKasseReports
                 case 2:
                     // Code 2 reports WRITE-UPDATEFILE-MK to the server without showing anything to
                     // the user.
-                    var retStr1 = await clsEvaluateInstructions.SendInstAndEvaluate("WRITE-UPDATEFILE-MK", "", Xamarin.Forms.Application.Current.MainPage.Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+                    await clsEvaluateInstructions.SendInstAndEvaluate("WRITE-UPDATEFILE-MK", "", Xamarin.Forms.Application.Current.MainPage.Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
                     break;
 
                 case 3:
@@ -107,7 +105,7 @@ namespace MobileKasseReports
                         break;
 
                     await MainPage.DisplayAlert("Achtung", "Sie haben keine neuere Version installiert!!! Bitte kontaktieren sie ihren Händler, falls Probleme auftreten!", "AKZEPTIEREN");
-                    var retStr1x = await clsEvaluateInstructions.SendInstAndEvaluate("WRITE-UPDATEFILE-MK", "", Xamarin.Forms.Application.Current.MainPage.Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+                    await clsEvaluateInstructions.SendInstAndEvaluate("WRITE-UPDATEFILE-MK", "", Xamarin.Forms.Application.Current.MainPage.Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 
                     break;
 
@@ -119,7 +117,7 @@ namespace MobileKasseReports
 
             // This runs after every update case, sending the device serial number with
             // TESTCONNECTION-MR.
-            retStr = await clsEvaluateInstructions.SendInstAndEvaluate("TESTCONNECTION-MR", cHelp.GetSerialNumber(), Xamarin.Forms.Application.Current.MainPage.Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+            await clsEvaluateInstructions.SendInstAndEvaluate("TESTCONNECTION-MR", cHelp.GetSerialNumber(), Xamarin.Forms.Application.Current.MainPage.Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
         }
 
         protected override void OnStart()

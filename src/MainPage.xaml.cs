@@ -35,9 +35,8 @@ namespace MobileKasseReports
 			{
 				InitializeComponent();
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				var message = e.Message;
 				throw;
 			}
 
@@ -273,9 +272,8 @@ namespace MobileKasseReports
 						lblConnectionName.TextColor = Color.Green;
 						return;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var exMessage = ex.Message;
                         throw;
                     }
                 }
@@ -466,7 +464,7 @@ namespace MobileKasseReports
 									// and the toggle is sent as "0" or "1".
 									ergString = idiom + "|" + gruppierung + "|" + _selectedAusgabeart.Index.ToString() + "|" + toggled;
 
-									var antwort = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+									await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 
 									UserDialogs.Instance.HideLoading();
 
@@ -497,7 +495,7 @@ namespace MobileKasseReports
 										// GetDateFromDateTime.
 										ergString = von + "|" + bis + "|" + idiom;
 
-										var antwort = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+										await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 										UserDialogs.Instance.HideLoading();
 									}
 								}
@@ -528,7 +526,7 @@ namespace MobileKasseReports
 									{
 										ergString = von + "|" + bis + "|" + idiom;
 
-										var antwort = await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+										await clsEvaluateInstructions.SendInstAndEvaluate(_selectedAuswertungItem.Knz, ergString, Navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 										UserDialogs.Instance.HideLoading();
 									}
 								}
@@ -543,7 +541,6 @@ namespace MobileKasseReports
 					{
 						stackConnection.IsEnabled = true;
 						stackShowReport.IsEnabled = true;
-						var exMessage = ex.Message;
 						await ShowMessagebox("Allg. Fehler: " + ex.Message);
 					}
 					finally
@@ -551,16 +548,14 @@ namespace MobileKasseReports
 						_isInAction = false;
 					}
 				}
-			}catch (Exception ex)
+			}catch (Exception)
 			{
-				var errMessage = ex.Message;
 			}
 		}
 
 		void picker_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			var picker = sender as Picker;
-			var index = picker.SelectedIndex;
 
 			_selectedAuswertungItem = picker.SelectedItem as cArtAuswertung;
 
@@ -599,7 +594,6 @@ namespace MobileKasseReports
 		void pickerGruppierung_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			var picker = sender as Picker;
-			var index = picker.SelectedIndex;
 
 			_selectedGruppierung = picker.SelectedItem as cORGruppierung;
 
@@ -639,13 +633,12 @@ namespace MobileKasseReports
 		async void pickerConnection_SelectedIndexChanged(object sender, EventArgs e)
 		{
             var picker = sender as Picker;
-			var index = picker.SelectedIndex;
 
-            var selectedItem = (picker.SelectedItem as ConnectionItem);
+            var selectedItem = picker.SelectedItem as ConnectionItem;
 
             if (selectedItem != null)
             {
-                _selectedConnection = picker.SelectedItem as ConnectionItem;
+                _selectedConnection = selectedItem;
 
                 await InitConnection();
             }
@@ -665,8 +658,7 @@ namespace MobileKasseReports
 				// .pdf or .html. For example, "TA" with workstation "3" gives "TA3.pdf".
 				var fileName = _selectedAuswertungItem.Knz + staticVariables.WS + fileType;
 
-				byte[] arrayPdf = null;
-				arrayPdf = clsEvaluateInstructions.GetBytesFromFileMfServer(fileName);
+				byte[] arrayPdf = clsEvaluateInstructions.GetBytesFromFileMfServer(fileName);
 
 				if (arrayPdf != null)
 				{
@@ -692,8 +684,7 @@ namespace MobileKasseReports
 					if (staticVariables.AllgemeineSettings.UseHtml && Device.RuntimePlatform == "Android")
 					{
 						StreamReader sr = new StreamReader(memStreamPdf);
-						var htmlString = sr.ReadToEnd();
-						auswertungSelected.HtmlViewString = htmlString;
+						auswertungSelected.HtmlViewString = sr.ReadToEnd();
 					}
 
 					auswertungSelected.DocumentStream = memStreamPdf;

@@ -36,7 +36,6 @@ namespace MobileKasseReports
 
         private void PdfViewerControl_DocumentSaveInitiated(object sender, DocumentSaveInitiatedEventArgs args)
         {
-            var inStream = args.SaveStream;
         }
 
         /// <summary>

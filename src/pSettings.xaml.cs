@@ -17,9 +17,8 @@ namespace MobileKasseReports
             {
                 InitializeComponent();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string tst = ex.Message;
                 throw;
             }
         }
@@ -72,12 +71,11 @@ namespace MobileKasseReports
                     staticVariables.AllgemeineSettings = li2[0];
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 //Anscheinend ein Android Bug: 
                 //Laden des Layouts feuert diese Funktion -> keine Chance zu Laden
                 //In den Einstellungen wird das vorher geladene Laden gelöscht !!! -> Lsg <- Programm beenden, dann wieder aufbauen
-                string tst = ex.Message;
             }
 
         }
@@ -340,7 +338,6 @@ namespace MobileKasseReports
             }
             catch (Exception ex)
             {
-                string tst = ex.Message;
                 ShowMessagebox("Allg. Fehler: " + ex.Message);
             }
             finally
@@ -371,7 +368,6 @@ namespace MobileKasseReports
         private void pickerConnection_SelectedIndexChanged(object sender, EventArgs e)
         {
             Picker p = sender as Picker;
-            int selectedIndex = p.SelectedIndex;
 
             // SelectedItem is null when the list is replaced or emptied, so editing stays disabled
             // and the fields keep their last values.

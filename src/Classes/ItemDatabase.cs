@@ -30,11 +30,8 @@ namespace MobileKasseReports.Classes
                 database.CreateTableAsync<ConnectionItem>().Wait();
                 database.CreateTableAsync<AlgSettings>().Wait();
             }
-            catch (Exception Fehl)
+            catch (Exception)
             {
-                string s = Fehl.Message;
-
-                
             }
 
         }
@@ -105,8 +102,7 @@ namespace MobileKasseReports.Classes
         /// </summary>
         public async Task<ConnectionItem> GetItemAsync(int id)
         {
-            ConnectionItem itm = await database.Table<ConnectionItem>().Where(i => i.ID == id).FirstOrDefaultAsync();
-            return itm;
+            return await database.Table<ConnectionItem>().Where(i => i.ID == id).FirstOrDefaultAsync();
         }
         /// <summary>
         /// Inserting an item that was already saved adds a duplicate row or throws, depending on
@@ -141,8 +137,7 @@ namespace MobileKasseReports.Classes
 
         public async Task<AlgSettings> GetAlgSettingsItemAsync(int id)
         {
-            AlgSettings itm = await database.Table<AlgSettings>().Where(i => i.ID == id).FirstOrDefaultAsync();
-            return itm;
+            return await database.Table<AlgSettings>().Where(i => i.ID == id).FirstOrDefaultAsync();
         }
 
         public Task<int> SaveAlgSettingsItemAsync(AlgSettings item)

@@ -75,7 +75,7 @@ namespace MobileKasseReports.Classes
                 NetTcpBinding tcpBinding = new NetTcpBinding();
                 tcpBinding.Security.Mode = System.ServiceModel.SecurityMode.None;
                 tcpBinding.MaxBufferSize = int.MaxValue;
-                tcpBinding.MaxReceivedMessageSize = 2147483647;
+                tcpBinding.MaxReceivedMessageSize = int.MaxValue;
                 tcpBinding.OpenTimeout = new TimeSpan(0, 0,10);
                 tcpBinding.ReceiveTimeout = new TimeSpan(0, 0, 10);
                 tcpBinding.SendTimeout = new TimeSpan(0, 0, 10);
@@ -83,20 +83,19 @@ namespace MobileKasseReports.Classes
 
                 netbinding.Security.Mode = BasicHttpSecurityMode.None;
                 netbinding.MaxBufferSize = int.MaxValue;
-                netbinding.MaxReceivedMessageSize = 2147483647;
+                netbinding.MaxReceivedMessageSize = int.MaxValue;
 
                 netbinding.Security.Mode = BasicHttpSecurityMode.None;
 
                 BasicHttpBinding bind = new BasicHttpBinding();
                 bind.Name = "basicHttpBinding";
                 bind.MaxBufferSize = int.MaxValue;
-                bind.MaxReceivedMessageSize = 2147483647;
+                bind.MaxReceivedMessageSize = int.MaxValue;
                 bind.OpenTimeout = new TimeSpan(0, 0, 10);
                 bind.ReceiveTimeout = new TimeSpan(0, 0, 10);
                 bind.SendTimeout = new TimeSpan(0, 0, 10);
-                var binding = bind;
-                binding.Security.Mode = BasicHttpSecurityMode.None;
-                scf = new ChannelFactory<IService>(binding, new EndpointAddress("http://" + serverip + ":" + port.ToString()));
+                bind.Security.Mode = BasicHttpSecurityMode.None;
+                scf = new ChannelFactory<IService>(bind, new EndpointAddress("http://" + serverip + ":" + port.ToString()));
 
                 scf.Opening += scf_Opening;
                 scf.Opened += scf_Opened;

@@ -85,12 +85,11 @@ namespace MobileKasseReports.Classes
                 BasicHttpBinding bind = new BasicHttpBinding();
                 bind.Name = "basicHttpBinding";
                 bind.MaxBufferSize = int.MaxValue;
-                bind.MaxReceivedMessageSize = 2147483647;
-                var binding = bind;
-                binding.Security.Mode = BasicHttpSecurityMode.None;
+                bind.MaxReceivedMessageSize = int.MaxValue;
+                bind.Security.Mode = BasicHttpSecurityMode.None;
                 if (Device.RuntimePlatform == Device.Android)
                 {
-                    scf = new ChannelFactory<IDataMobile>(binding, new EndpointAddress("http://" + serverip + ":" + port + "/IDataMobile"));
+                    scf = new ChannelFactory<IDataMobile>(bind, new EndpointAddress("http://" + serverip + ":" + port + "/IDataMobile"));
                     scf.Opening += scf_Opening;
                     scf.Opened += scf_Opened;
                     scf.Faulted += scf_Faulted;
@@ -101,14 +100,13 @@ namespace MobileKasseReports.Classes
                 if (Device.RuntimePlatform == Device.iOS)
                 {
                     EndpointAddress ep = new EndpointAddress("http://" + serverip + ":" + port + "/IDataMobile");
-                    IServiceClientIos = new TransactionService(binding, ep);
+                    IServiceClientIos = new TransactionService(bind, ep);
 
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string ExError = ex.Message;
             }
 
             return client;
@@ -117,17 +115,14 @@ namespace MobileKasseReports.Classes
 
         private void scf_Faulted(object sender, EventArgs e)
         {
-            string info = "Openend";
         }
 
         private void scf_Opened(object sender, EventArgs e)
         {
-            string info = "Openend";
         }
 
         private void scf_Opening(object sender, EventArgs e)
         {
-            string info = "Openend";
         }
     }
 }

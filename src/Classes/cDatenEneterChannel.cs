@@ -62,8 +62,6 @@ namespace MobileKasseReports.Classes
         void OnResponseReceived(object sender, TypedResponseReceivedEventArgs<ResponseMessage> e)
         {
 
-            string data = Encoding.GetEncoding(1252).GetString(e.ResponseMessage.Result);
-
             // The request loops detect the swapped reference, not a write into the placeholder.
             // Any reply longer than one byte stops them.
             _receivedBytes = e.ResponseMessage.Result;
@@ -135,9 +133,8 @@ namespace MobileKasseReports.Classes
                 // requests return 3 again without sending.
                 reconnecter.ReconnectingFailed += Reconnecter_ReconnectingFailed;
             }
-            catch(Exception e)
+            catch(Exception)
             {
-                var test = e.Message;
                 // An attach failure is kept as ConnectionRefused, which the request methods treat
                 // the same as NotConnected.
                 _connectionState = EneterConnectionState.ConnectionRefused;

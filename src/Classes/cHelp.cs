@@ -49,7 +49,6 @@ namespace MobileKasseReports.Classes
             byte[] bytes = clsEvaluateInstructions.GetBytesFromFile(filename);
             if (bytes != null)
             {
-                MemoryStream message = new MemoryStream(bytes);
                 File.WriteAllBytes(path2, bytes);
                 return path2;
             }
@@ -63,10 +62,6 @@ namespace MobileKasseReports.Classes
                 UserDialogs.Instance.ShowLoading("Update verfügbar! Lade Update...(ca. 1 Minute)", MaskType.Black);
                 await Task.Delay(1000);
 
-                string versionstring = Xamarin.Forms.DependencyService.Get<MobileKasseReports.Classes.IAppVersion>().GetVersion();
-                decimal build = Xamarin.Forms.DependencyService.Get<MobileKasseReports.Classes.IAppVersion>().GetBuild();
-                string versionstring2 = "Version: " + versionstring + " Build: " + build;
-
                 staticVariables.UpdateFilename = GetUpdateStream(staticVariables.WS);
 
                 if (string.IsNullOrEmpty(staticVariables.UpdateFilename))
@@ -75,7 +70,7 @@ namespace MobileKasseReports.Classes
                     return false;
                 }
 
-                string evalRet = await clsEvaluateInstructions.SendInstAndEvaluate("UPDATE-MR", "", navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
+                await clsEvaluateInstructions.SendInstAndEvaluate("UPDATE-MR", "", navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 
                 UserDialogs.Instance.HideLoading();
 
@@ -90,8 +85,6 @@ namespace MobileKasseReports.Classes
             string path2 = path + "/update.txt";
 
             decimal build = Xamarin.Forms.DependencyService.Get<MobileKasseReports.Classes.IAppVersion>().GetBuild();
-
-            string message = "UPDATE|" + build;
 
             if (File.Exists(path2))
             {
@@ -137,7 +130,7 @@ namespace MobileKasseReports.Classes
 
                     await Task.Delay(1000);
 
-                    if ((int)global::Android.OS.Build.VERSION.SdkInt >= 24)
+                    if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.N)
                     {
                         global::Android.Net.Uri contentUri = Android.Support.V4.Content.FileProvider.GetUriForFile(Android.App.Application.Context, "com.PELRIVEX_X3000.MobileKasse.fileprovider", new Java.IO.File(staticVariables.UpdateFilename));
                         Intent install = new Intent(Intent.ActionView);
@@ -165,9 +158,7 @@ namespace MobileKasseReports.Classes
         {
             if (Device.RuntimePlatform == "Android")
             {
-                string evalRet;
-                string evalRet2 = await clsEvaluateInstructions.SendInstAndEvaluate("CHECK-UPDATE-MR", "", navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
-                evalRet = evalRet2;
+                string evalRet = await clsEvaluateInstructions.SendInstAndEvaluate("CHECK-UPDATE-MR", "", navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
                 if (evalRet == "NO-UPDATE-AVAILABLE")
                 {
                     return false;
@@ -206,13 +197,12 @@ namespace MobileKasseReports.Classes
 
                 if (File.Exists(updateFile))
                 {
-                    string evalRet3 = await clsEvaluateInstructions.SendInstAndEvaluate("WRITE-UPDATEFILE-MR", versionstring, navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
-                    evalRet = evalRet3;
+                    await clsEvaluateInstructions.SendInstAndEvaluate("WRITE-UPDATEFILE-MR", versionstring, navigation, clsEvaluateInstructions.EvalMode.SendAndGet);
 
                     // Create intent for installation
                     Intent apkIntent1 = new Intent(Intent.ActionView);
                     // From Android 7 on, the file goes to the installer through the file provider.
-                    global::Android.Net.Uri apkUri = (int)global::Android.OS.Build.VERSION.SdkInt >= 24
+                    global::Android.Net.Uri apkUri = global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.N
                         ? Android.Support.V4.Content.FileProvider.GetUriForFile(Android.App.Application.Context, "com.PELRIVEX_X3000.MobileKasse.fileprovider", new Java.IO.File(updateFile))
                         : global::Android.Net.Uri.FromFile(new Java.IO.File(updateFile));
                     apkIntent1.SetDataAndType(apkUri, "application/vnd.android.package-archive");
@@ -537,13 +527,11 @@ namespace MobileKasseReports.Classes
             Int32 n = 0;
             if (int.TryParse(text, out n))
             {
-                string enc = string.Format("{0:D4}", n);
-                return enc;
+                return string.Format("{0:D4}", n);
             }
             else
             {
-                string enc = string.Format("{0:D4}", 0);
-                return enc;
+                return string.Format("{0:D4}", 0);
             }
         }
 

@@ -179,20 +179,12 @@ namespace MobileKasseReports.Classes
         /// </summary>
         public static string ColorToHex(int color)
         {
-            int alpha = 0;
-            int blue = 0;
-            int green = 0;
-            int red = 0;
+            int alpha = Android.Graphics.Color.GetAlphaComponent(color);
+            int blue = Android.Graphics.Color.GetBlueComponent(color);
+            int green = Android.Graphics.Color.GetGreenComponent(color);
+            int red = Android.Graphics.Color.GetRedComponent(color);
 
-            alpha = Android.Graphics.Color.GetAlphaComponent(color);
-            blue = Android.Graphics.Color.GetBlueComponent(color);
-            green = Android.Graphics.Color.GetGreenComponent(color);
-            red = Android.Graphics.Color.GetRedComponent(color);
-
-
-            var hex = String.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", alpha, red, green, blue);
-
-            return hex;
+            return String.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", alpha, red, green, blue);
         }
 
         /// <summary>
@@ -265,36 +257,27 @@ namespace MobileKasseReports.Classes
                     case "LOST-CONNECTION":
                         // Commands that control screens act only when the top page of the stack is
                         // the MainPage. On any other page they do nothing.
-                        var cp19 = Navigation.NavigationStack[Navigation.NavigationStack.Count - 1];
-                        if (cp19 is MainPage)
+                        if (Navigation.NavigationStack[Navigation.NavigationStack.Count - 1] is MainPage connectionPage)
                         {
-                            MainPage cp17 = cp19 as MainPage;
-                            await cp17.CheckOrResetConnection();
+                            await connectionPage.CheckOrResetConnection();
                         }
                         return "";
                     case "SHOW-DBOXCODE":
-                        var cp21 = Navigation.NavigationStack[Navigation.NavigationStack.Count - 1];
-                        if (cp21 is MainPage)
+                        if (Navigation.NavigationStack[Navigation.NavigationStack.Count - 1] is MainPage loginPage)
                         {
-                            MainPage cp20 = cp21 as MainPage;
-                            cp20.ShowLogin();
+                            loginPage.ShowLogin();
                         }
                         break;
                     case "SHOW-DBOXREPORTS":
-                        var cp22 = Navigation.NavigationStack[Navigation.NavigationStack.Count - 1];
-                        if (cp22 is MainPage)
+                        if (Navigation.NavigationStack[Navigation.NavigationStack.Count - 1] is MainPage reportsPage)
                         {
-                            MainPage cp23 = cp22 as MainPage;
-                            cp23.ShowReportSelection();
+                            reportsPage.ShowReportSelection();
                         }
                         break;
                     case "SHOW-REPORT":
-                        var cp24 = Navigation.NavigationStack[Navigation.NavigationStack.Count - 1];
-                        if (cp24 is MainPage)
+                        if (Navigation.NavigationStack[Navigation.NavigationStack.Count - 1] is MainPage reportPage)
                         {
-                            MainPage cp25 = cp24 as MainPage;
-
-                            cp25.ShowReport();
+                            reportPage.ShowReport();
                         }
                         break;
                     // When there are more than two lines, every line after the command word is
@@ -322,91 +305,70 @@ namespace MobileKasseReports.Classes
                             {
                                 antwort = await EvaluateMessagebox(MessageboxArt.MBOX_O_I_X, retval[1], Navigation);
                             }
-                            var retval25 = await SendInstAndEvaluate(antwort, "", Navigation, EvalMode.SendAndGet);
+                            await SendInstAndEvaluate(antwort, "", Navigation, EvalMode.SendAndGet);
                             break;
                     case "MBOX-O-C":
-                        string Retval1 = await EvaluateMessagebox(MessageboxArt.MBOX_O_C, retval[1], Navigation);
-                        var retval1 = await SendInstAndEvaluate(Retval1, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_O_C, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-O-I":
-                        string Retval2 = await EvaluateMessagebox(MessageboxArt.MBOX_O_I, retval[1], Navigation);
-                        var retval2 = await SendInstAndEvaluate(Retval2, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_O_I, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-O-W":
                         // This server text also sends CLEARPASSWORD before the warning is shown,
                         // when the top page is a MainPage.
                         if (retval[1].Contains("Bediener fehlt im Bedienerstamm"))
                         {
-                            MainPage mainpageDefault = null;
-
-                            var mpD = Navigation.NavigationStack[Navigation.NavigationStack.Count - 1];
-                            if (mpD is MainPage)
+                            if (Navigation.NavigationStack[Navigation.NavigationStack.Count - 1] is MainPage warningPage)
                             {
-                                mainpageDefault = mpD as MainPage;
-                            }
-                            if (mainpageDefault != null)
-                            {
-                                MessagingCenter.Send<MainPage>(mainpageDefault, "CLEARPASSWORD");
+                                MessagingCenter.Send<MainPage>(warningPage, "CLEARPASSWORD");
                             }
                         }
-                        string Retval3 = await EvaluateMessagebox(MessageboxArt.MBOX_O_W, retval[1], Navigation);
-                        var retval3 = await SendInstAndEvaluate(Retval3, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_O_W, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-O-Q":
-                        string Retval4 = await EvaluateMessagebox(MessageboxArt.MBOX_O_Q, retval[1], Navigation);
-                        var retval4 = await SendInstAndEvaluate(Retval4, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_O_Q, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-YN-C":
-                        string Retval5 = await EvaluateMessagebox(MessageboxArt.MBOX_YN_C, retval[1], Navigation);
-                        var retval5 = await SendInstAndEvaluate(Retval5, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_YN_C, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-YN-I":
-                        string Retval6 = await EvaluateMessagebox(MessageboxArt.MBOX_YN_I, retval[1], Navigation);
-                        var retval6 = await SendInstAndEvaluate(Retval6, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_YN_I, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-YN-Q":
-                        string Retval7 = await EvaluateMessagebox(MessageboxArt.MBOX_YN_Q, retval[1], Navigation);
-                        var retval7 = await SendInstAndEvaluate(Retval7, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_YN_Q, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-YN-W":
-                        string Retval8 = await EvaluateMessagebox(MessageboxArt.MBOX_YN_W, retval[1], Navigation);
-                        var retval8 = await SendInstAndEvaluate(Retval8, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_YN_W, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-RC-W":
-                        string Retval9 = await EvaluateMessagebox(MessageboxArt.MBOX_RC_W, retval[1], Navigation);
-                        var retval9 = await SendInstAndEvaluate(Retval9, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_RC_W, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-RC-C":
-                        string Retval10 = await EvaluateMessagebox(MessageboxArt.MBOX_RC_C, retval[1], Navigation);
-                        var retval10 = await SendInstAndEvaluate(Retval10, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_RC_C, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-RC-I":
-                        string Retval11 = await EvaluateMessagebox(MessageboxArt.MBOX_RC_I, retval[1], Navigation);
-                        var retval11 = await SendInstAndEvaluate(Retval11, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_RC_I, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-RC-Q":
-                        string Retval12 = await EvaluateMessagebox(MessageboxArt.MBOX_RC_Q, retval[1], Navigation);
-                        var retval12 = await SendInstAndEvaluate(Retval12, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_RC_Q, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "MBOX-O-W-OHNECR":
-                        string Retval13 = await EvaluateMessagebox(MessageboxArt.MBOX_O_W, retval[1], Navigation);
-                        var retval13 = await SendInstAndEvaluate(Retval13, "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate(await EvaluateMessagebox(MessageboxArt.MBOX_O_W, retval[1], Navigation), "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "SHOW-DBOXDIV":
                             // The text is shown as a loading overlay, and the server gets "OK"
                             // right away. The overlay stays until the next EvaluateMessagebox call
                             // hides it. The short delay gives the overlay time to appear before
                             // the next request.
-                            string[] divParts = cHelp.SplittData(retval[1]);
                             UserDialogs.Instance.ShowLoading(retval[1], MaskType.Black);
                             await Task.Delay(200);
-                            var retval41 = await SendInstAndEvaluate("OK", "", Navigation, EvalMode.SendAndGet);
+                            await SendInstAndEvaluate("OK", "", Navigation, EvalMode.SendAndGet);
                             return "";
                     case "DEL-DBOXDIV":
-                        var retval43 = await SendInstAndEvaluate("OK", "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate("OK", "", Navigation, EvalMode.SendAndGet);
                         return "";
                     case "LEERZ":
-                        var retval44 = await SendInstAndEvaluate("OK", "", Navigation, EvalMode.SendAndGet);
+                        await SendInstAndEvaluate("OK", "", Navigation, EvalMode.SendAndGet);
                         return "";
                     // Unknown commands are not answered to the server. They only remove the
                     // captured page, if it is still on the stack.
@@ -572,8 +534,6 @@ namespace MobileKasseReports.Classes
                     if (retval[0] == 1)
                     {
                         DateTime dt = DateTime.Now;
-                        bool first = true;
-
                         while (true)
                         {
                             byte[] bt = null;
@@ -638,8 +598,6 @@ namespace MobileKasseReports.Classes
                 if (retval[0] == 1)
                 {
                     DateTime dt = DateTime.Now;
-                    bool first = true;
-
                     while (true)
                     {
                         byte[] bt = cDatenChannelCloud.Instance.IServiceClient.GetBytesFromUpdate(staticVariables.CommunicationID);
@@ -711,9 +669,8 @@ namespace MobileKasseReports.Classes
 
                 return -1;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string a = ex.Message;
                 return -1;
             }
         }
@@ -810,8 +767,6 @@ namespace MobileKasseReports.Classes
                 {
                     DateTime dt = DateTime.Now;
 
-                    bool first = true;
-
                     while (true)
                     {
                         cHelp.WriteLogFile("3. GetBytes");
@@ -840,7 +795,6 @@ namespace MobileKasseReports.Classes
                         }
 
                         cHelp.WriteLogFile("4. GetBytes -> Retval " + retval[0]);
-                        string help = retval[0];
 
 
                         if (retval[0] != "RETRY")
@@ -939,8 +893,7 @@ namespace MobileKasseReports.Classes
                 {
                     // A single block returns its result straight to the caller. This result is
                     // what lets "NO-INSTRUCTION" reach the caller as "STARTAPP".
-                    var vgl = await EvaluateCommands(bloecke[0].ToArray(), Navigation,false);
-                    return vgl;
+                    return await EvaluateCommands(bloecke[0].ToArray(), Navigation,false);
                 }
             }
             catch (Exception ex)
@@ -1013,14 +966,11 @@ namespace MobileKasseReports.Classes
                 }
                 else
                 {
-                    var vgl = await EvaluateCommands(bloecke[0].ToArray(), Navigation, false);
-                    return vgl;
+                    return await EvaluateCommands(bloecke[0].ToArray(), Navigation, false);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
-
                 return "TIMEOUT-CONNECTION";
             }
 

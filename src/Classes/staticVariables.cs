@@ -63,9 +63,8 @@ namespace MobileKasseReports.Classes
                         }
                         database = new ItemDatabase(dbPath);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        string ok = ex.Message;
                         throw;
                     }
                 }

@@ -29,8 +29,6 @@ namespace MobileKasseReports.Droid
 
             if (e.NewElement != null)
             {
-                var uri = (this.Element as CustomWebView);
-
                 Control.Settings.AllowUniversalAccessFromFileURLs = true;
                 Control.Settings.JavaScriptEnabled = true;
                 Control.Settings.BuiltInZoomControls = true;

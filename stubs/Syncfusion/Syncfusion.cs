@@ -12,7 +12,6 @@ namespace Syncfusion.SfPdfViewer.XForms
 {
     public class DocumentSaveInitiatedEventArgs : EventArgs
     {
-        public Stream SaveStream { get; set; }
     }
 
     public class SfPdfViewer : View
