@@ -153,7 +153,6 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
-        M = 23,
         N = 24,
         P = 28
     }
