@@ -439,7 +439,7 @@ namespace MobileKasseReports.Classes
             return data.Split(new char[] { '|' });
         }
 
-        public static string[] SplittDataKomma(string data)
+        public static string[] SplittDataSemikolon(string data)
         {
             return data.Split(new char[] { ';' });
         }

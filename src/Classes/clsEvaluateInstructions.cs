@@ -222,7 +222,7 @@ namespace MobileKasseReports.Classes
         /// with SendAndGet. That reply is evaluated in turn, so a chain of dialogs runs through
         /// nested calls.
         /// </summary>
-        public static async Task<string> EvaluateCommands(string[] retval, INavigation Navigation, bool returnImmediatly)
+        public static async Task<string> EvaluateCommands(string[] retval, INavigation Navigation, bool returnImmediately)
         {
             try
             {
@@ -874,7 +874,7 @@ namespace MobileKasseReports.Classes
                 bloecke.Add(aktBlock);
 
                 // With several blocks, each one is run in order and awaited before the next
-                // starts. Only the last block is passed returnImmediatly = false. In this branch
+                // starts. Only the last block is passed returnImmediately = false. In this branch
                 // the method falls through to return "NOFILE" rather than the result of any block.
                 if (bloecke.Count > 1)
                 {
