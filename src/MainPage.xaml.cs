@@ -25,7 +25,7 @@ namespace MobileKasseReports
 		cORGruppierung _selectedGruppierung;
 		cORAusgabeart _selectedAusgabeart;
 
-		PageAuswertungen _tabPage;
+		PageAuswertungen _pageAuswertungen;
 
 
 		public MainPage()
@@ -707,7 +707,7 @@ namespace MobileKasseReports
 				if (_selectedAuswertungItem != null)
 				{
 					// GetDocumentStream returns null when no file came back, and that null is
-					// still added to the list and passed to the tab page.
+					// still added to the list and passed to PageAuswertungen.
 					var pdfDoc = GetDocumentStream();
 
 					if (staticVariables.SelAuswertungenListe != null)
@@ -717,20 +717,20 @@ namespace MobileKasseReports
 
 					// A single PageAuswertungen is reused, so the report history it holds survives
 					// between reports.
-					if (_tabPage == null)
+					if (_pageAuswertungen == null)
 					{
-						_tabPage = new PageAuswertungen();
+						_pageAuswertungen = new PageAuswertungen();
 
-						_tabPage.AktuelleSelektion = pdfDoc;
+						_pageAuswertungen.AktuelleSelektion = pdfDoc;
 
-						await Navigation.PushAsync(new NavigationPage(_tabPage));
+						await Navigation.PushAsync(new NavigationPage(_pageAuswertungen));
 					}
 					else
 					{
-						_tabPage.AktuelleSelektion = pdfDoc;
-						_tabPage.OnlyReportsShown = false;
+						_pageAuswertungen.AktuelleSelektion = pdfDoc;
+						_pageAuswertungen.OnlyReportsShown = false;
 
-						await Navigation.PushAsync(new NavigationPage(_tabPage));
+						await Navigation.PushAsync(new NavigationPage(_pageAuswertungen));
 					}
 				}
 
@@ -748,18 +748,18 @@ namespace MobileKasseReports
 
 		public async void ShowReportBisher()
 		{
-			if (_tabPage != null)
+			if (_pageAuswertungen != null)
 			{
-				_tabPage.AktuelleSelektion = null;
-				_tabPage.OnlyReportsShown = true;
+				_pageAuswertungen.AktuelleSelektion = null;
+				_pageAuswertungen.OnlyReportsShown = true;
 
 				// The page is pushed only when it is not already on the stack. Because it is
 				// wrapped in a NavigationPage, this check compares against the wrapper.
-				if (!Navigation.NavigationStack.Contains(_tabPage))
+				if (!Navigation.NavigationStack.Contains(_pageAuswertungen))
 				{
-					await Navigation.PushAsync(new NavigationPage(_tabPage));
+					await Navigation.PushAsync(new NavigationPage(_pageAuswertungen));
 				}
-				_tabPage.ClearReportInViewerHistory();
+				_pageAuswertungen.ClearReportInViewerHistory();
 
 				stackShowReport.IsEnabled = true;
 			}
