@@ -15,8 +15,9 @@ namespace MobileKasseReports.Droid
             string cloud = System.Environment.GetEnvironmentVariable("MOBILEREPORTS_CLOUD");
             if (!string.IsNullOrEmpty(cloud))
             {
-                cDatenChannelCloud._serverIP = cloud.Split(':')[0];
-                cDatenChannelCloud._port = int.Parse(cloud.Split(':')[1]);
+                string[] adresse = cloud.Split(':');
+                cDatenChannelCloud._serverIP = adresse[0];
+                cDatenChannelCloud._port = int.Parse(adresse[1]);
             }
 
             TabLayoutResource = Resource.Layout.Tabbar;
